@@ -40,7 +40,7 @@ public partial class DieLineOverlay
         // Any shape other than Rect is treated as an ellipse. Subtracting the inset from the
         // corner radius keeps the inner curve parallel to the cut: a 3 mm radius with a 2 mm inset
         // leaves 1 mm, and it never goes below zero.
-        Geometry g = media.Shape == MediaShape.Rect
+        Geometry g = media.Shape == MediaShape.Rectangle
             ? new RectangleGeometry(new Rect(inset, inset, w - 2 * inset, h - 2 * inset),
                 Math.Max(0, Units.MmToDiu(media.CornerRadiusMm) - inset), Math.Max(0, Units.MmToDiu(media.CornerRadiusMm) - inset))
             : new EllipseGeometry(new Point(w / 2, h / 2), w / 2 - inset, h / 2 - inset);
@@ -66,7 +66,7 @@ public partial class DieLineOverlay
         if (w <= 0 || h <= 0) return null;
 
         Geometry g;
-        if (media.InnerShape is MediaShape.Oval or MediaShape.Circle)
+        if (media.InnerShape is MediaShape.Ellipse or MediaShape.Circle)
         {
             g = new EllipseGeometry(new Point(x + w / 2, y + h / 2), w / 2, h / 2);
         }

@@ -181,7 +181,7 @@ public partial class DieLineOverlay : FrameworkElement
         double ixD = Units.MmToDiu(ix), iyD = Units.MmToDiu(iy), iwD = Units.MmToDiu(innerW), ihD = Units.MmToDiu(innerH);
         // Oval and Circle both become an ellipse fitted to the inner box, so a Circle with unequal
         // width and height is drawn as an oval.
-        Geometry g2 = media.InnerShape is MediaShape.Oval or MediaShape.Circle
+        Geometry g2 = media.InnerShape is MediaShape.Ellipse or MediaShape.Circle
             ? new EllipseGeometry(new Point(ixD + iwD / 2, iyD + ihD / 2), iwD / 2, ihD / 2)
             : new RectangleGeometry(new Rect(ixD, iyD, iwD, ihD), radiusX: Units.MmToDiu(media.InnerCornerRadiusMm), radiusY: Units.MmToDiu(media.InnerCornerRadiusMm));
         g2.Freeze();

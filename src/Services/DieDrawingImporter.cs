@@ -511,7 +511,7 @@ public static class DieDrawingImporter
             }
             else
             {
-                m.InnerShape = Models.MediaShape.Rectangular;
+                m.InnerShape = Models.MediaShape.Rectangle;
                 m.InnerCornerRadiusMm = S(r.InnerRadiusMm);
             }
         }

@@ -111,6 +111,15 @@ public class MergeContext
         return Data?.GetValue(RowIndex, name);   // column / column.number / column:yyyy-MM-dd
     }
 
+    /// <summary>
+    /// A context for one row of a record table (the records kept in a label), counting from
+    /// <paramref name="counterOverride"/> when given.
+    /// </summary>
+    public static MergeContext FromRow(RecordTable table, int row, long? counterOverride = null) => new()
+    {
+        Data = DataSource.FromRecords(table), RowIndex = row, Counter = counterOverride ?? 1
+    };
+
     /// <summary>True if any text or barcode element references <c>{Counter}</c>.</summary>
     public static bool UsesCounter(LabelTemplate template) =>
         template.Elements.Any(e =>

@@ -58,7 +58,7 @@ public static class TemplatePreviewRenderer
             {
                 dc.PushTransform(new ScaleTransform(dius, dius));   // DIU → render pixels
                 dc.DrawRectangle(Brushes.White, null, new Rect(0, 0, Units.MmToDiu(w), Units.MmToDiu(h)));
-                LabelRenderer.RenderLabel(dc, template, ctx, preview: true);
+                LabelRenderer.RenderLabel(dc, template, ctx, clipToDie: true);
                 dc.Pop();
 
                 if (withGuides)

@@ -8,7 +8,6 @@
  * 203 and 300 dpi.
  */
 using System.Text;
-using Bratedex.LabelStudio.Gallery;
 using Bratedex.LabelStudio.Models;
 using Bratedex.LabelStudio.Rendering;
 
@@ -101,7 +100,7 @@ public static class ZplExporter
     static void CollectStaticWarnings(LabelTemplate template, List<string> warnings)
     {
         // The wording of the spot-layer warning depends on the licence flag AllPrinterFeatures.
-        if (template.Elements.Any(e => e.Layer != ElementLayer.Standard))
+        if (template.Elements.Any(e => e.Layer != LayerType.Standard))
             warnings.Add(Licensing.StudioLicense.Current.AllPrinterFeatures
                 ? "Spot-layer elements are exported as standard (black) fields — ZPL has no spot channel. Use the Windows-driver spot-pass printing for the Pro9 White/Clear workflow."
                 : "Spot-layer elements are exported as standard (black) fields — ZPL has no spot channel.");
