@@ -20,9 +20,9 @@ public partial class AboutWindow : Window
 
         // Licence line: customer, and the expiry date when the licence has one.
         var lic = StudioLicense.Current.Status;
-        // The licence line appears only for a Full licence with a named customer; otherwise the
+        // The licence line appears only for a Licensed state with a named customer; otherwise the
         // text block keeps its markup visibility.
-        if (lic.State == LicenseState.Full && !string.IsNullOrWhiteSpace(lic.Customer))
+        if (lic.State == LicenseState.Licensed && !string.IsNullOrWhiteSpace(lic.Customer))
         {
             LicensedToText.Text = lic.Expires is { } d
                 ? $"Licensed to {lic.Customer} · expires {d:d MMMM yyyy}"

@@ -8,6 +8,7 @@
  */
 using System.Collections.ObjectModel;
 using System.IO;
+using Bratedex.LabelStudio.Licensing;
 using Bratedex.LabelStudio.Models;
 using Bratedex.LabelStudio.Services;
 
