@@ -118,8 +118,9 @@ public partial class MainWindow : Window
     // ───── Files ─────
 
     /// <summary>
-    /// Makes <paramref name="template"/> the design being edited: a fresh undo history, the file it
-    /// belongs to (null = untitled), and the data file it names, if any.
+    /// Makes <paramref name="template"/> the design being edited (the canvas redraws as vm.Template
+    /// changes): a fresh undo history, the file it belongs to (null = untitled), and the data file
+    /// it names, if any.
     /// </summary>
     void SetDocument(LabelTemplate template, string? path, bool dirty)
     {
@@ -143,7 +144,6 @@ public partial class MainWindow : Window
                     "Data", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
-        Redraw();
     }
 
     /// <summary>Opens a saved design, from the command line, the menus or the welcome window.</summary>
@@ -390,6 +390,7 @@ public partial class MainWindow : Window
     void UpdateEdition()
     {
         LicenceBanner.Visibility = StudioLicense.Current.FullFeatures ? Visibility.Collapsed : Visibility.Visible;
+        LicenceBannerText.Text = "Licence required: " + StudioLicense.Current.Status.Message;
         var items = PrinterCapabilities.SelectorItems(StudioLicense.Current.AllPrinterFeatures);
         var saved = PrinterCapabilities.MigrateLegacyName(AppSettings.Current.TargetPrinter);
         _fillingPrinters = true;
