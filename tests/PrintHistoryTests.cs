@@ -1,0 +1,53 @@
+/*
+ * The print history log: Append writes a header and quoted rows that ReadAll brings back, and rows
+ * from older builds or that fail to parse are read or skipped as the log's rules say.
+ */
+using Bratedex.LabelStudio.Services;
+using Xunit;
+
+namespace Bratedex.LabelStudio.Tests;
+
+[Collection("AppData")]
+public class PrintHistoryTests
+{
+    [Fact]
+    public void Append_ThenReadAll_BringsBackEachJobWithItsSerial()
+    {
+        using var kept = new KeptFiles(PrintHistory.FilePath);
+
+        PrintHistory.Append("Box \"A\", large", "OKI 9541", "Print", 12, "SN-0042");
+        PrintHistory.Append("Shelf", "Epson CW-C6000Ae", "Test", 1);
+
+        Assert.EndsWith("Date,Time,Label,Printer,Job type,Quantity,Printer S/N", File.ReadLines(PrintHistory.FilePath).First());
+        Assert.Contains("\"Box \"\"A\"\", large\"", File.ReadAllText(PrintHistory.FilePath));
+        var entries = PrintHistory.ReadAll();
+        Assert.Equal(2, entries.Count);
+        Assert.Equal(("Box \"A\", large", "OKI 9541", "Print", 12, "SN-0042"),
+            (entries[0].Label, entries[0].Printer, entries[0].JobType, entries[0].Quantity, entries[0].Serial));
+        Assert.Equal(("Shelf", 1, ""), (entries[1].Label, entries[1].Quantity, entries[1].Serial));
+        Assert.InRange(entries[1].When, DateTime.Now.AddMinutes(-1), DateTime.Now.AddSeconds(1));
+    }
+
+    [Fact]
+    public void ReadAll_ReadsSixFieldRows_AndSkipsRowsThatFailToParse()
+    {
+        using var kept = new KeptFiles(PrintHistory.FilePath);
+        Directory.CreateDirectory(KeptFiles.Folder);
+        File.WriteAllLines(PrintHistory.FilePath,
+        [
+            "Date,Time,Label,Printer,Job type,Quantity",
+            "2024-03-01,09:15:00,Old,OKI C650,Print,5",
+            "01/03/2024,09:15:00,Bad date,OKI C650,Print,5",
+            "2024-03-01,09:15:00,Bad qty,OKI C650,Print,five",
+            "2024-03-01,09:15:00,Short,OKI C650",
+            "",
+            "2024-03-02,10:00:00,\"a,\"\"b\"\"\",P,Print,2,SN-1",
+        ]);
+
+        var entries = PrintHistory.ReadAll();
+
+        Assert.Equal(2, entries.Count);
+        Assert.Equal((new DateTime(2024, 3, 1, 9, 15, 0), "Old", ""), (entries[0].When, entries[0].Label, entries[0].Serial));
+        Assert.Equal(("a,\"b\"", "SN-1"), (entries[1].Label, entries[1].Serial));
+    }
+}
