@@ -113,7 +113,7 @@ public class DataSourceTests
     }
 
     [Fact]
-    public void Load_WebAddress_FallsBackToTheCachedCopyWhenTheServerIsGone()
+    public async Task Load_WebAddress_FallsBackToTheCachedCopyWhenTheServerIsGone()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -137,7 +137,7 @@ public class DataSourceTests
         try
         {
             var live = DataSource.Load(url);
-            server.Wait();
+            await server;
             listener.Stop();
             Assert.False(live.LoadedFromCache);
             Assert.Equal("127.0.0.1 (web)", live.DisplayName);

@@ -63,7 +63,7 @@ public static class PdfVectorReader
             // Each stream body starts right after the keyword and its line break and runs to the
             // next endstream. Bodies with no endstream are skipped, and bodies that decode to
             // nothing are dropped.
-            foreach (Match match in Regex.Matches(latin, "stream\\r?\\n"))
+            foreach (Match match in Regex.Matches(latin, "(?<!end)stream\\r?\\n"))
             {
                 var start = match.Index + match.Length;
                 var end = latin.IndexOf("endstream", start, StringComparison.Ordinal);
