@@ -7,8 +7,8 @@ namespace System.Windows
 {
     public struct Point(double x, double y)
     {
-        public double X { get; set; } = x;
-        public double Y { get; set; } = y;
+        public double X { get; } = x;
+        public double Y { get; } = y;
     }
 
     public struct Rect
@@ -19,10 +19,10 @@ namespace System.Windows
             X = x; Y = y; Width = width; Height = height;
         }
 
-        public double X { get; set; }
-        public double Y { get; set; }
-        public double Width { get; set; }
-        public double Height { get; set; }
+        public double X { get; }
+        public double Y { get; }
+        public double Width { get; }
+        public double Height { get; }
         public double Top => Y;
         public double Right => X + Width;
         public double Bottom => Y + Height;
@@ -40,17 +40,17 @@ namespace System.Windows.Media
 {
     public struct Matrix(double m11, double m12, double m21, double m22, double offsetX, double offsetY)
     {
-        public double M11 = m11, M12 = m12, M21 = m21, M22 = m22, OffsetX = offsetX, OffsetY = offsetY;
+        private readonly double _m11 = m11, _m12 = m12, _m21 = m21, _m22 = m22, _dx = offsetX, _dy = offsetY;
 
         public static Matrix Identity => new(1, 0, 0, 1, 0, 0);
 
         /// <summary>a × b: applying the result equals applying a, then b.</summary>
         public static Matrix Multiply(Matrix a, Matrix b) => new(
-            a.M11 * b.M11 + a.M12 * b.M21, a.M11 * b.M12 + a.M12 * b.M22,
-            a.M21 * b.M11 + a.M22 * b.M21, a.M21 * b.M12 + a.M22 * b.M22,
-            a.OffsetX * b.M11 + a.OffsetY * b.M21 + b.OffsetX, a.OffsetX * b.M12 + a.OffsetY * b.M22 + b.OffsetY);
+            a._m11 * b._m11 + a._m12 * b._m21, a._m11 * b._m12 + a._m12 * b._m22,
+            a._m21 * b._m11 + a._m22 * b._m21, a._m21 * b._m12 + a._m22 * b._m22,
+            a._dx * b._m11 + a._dy * b._m21 + b._dx, a._dx * b._m12 + a._dy * b._m22 + b._dy);
 
         public Point Transform(Point p) =>
-            new(p.X * M11 + p.Y * M21 + OffsetX, p.X * M12 + p.Y * M22 + OffsetY);
+            new(p.X * _m11 + p.Y * _m21 + _dx, p.X * _m12 + p.Y * _m22 + _dy);
     }
 }
