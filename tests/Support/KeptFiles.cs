@@ -1,8 +1,8 @@
 /*
  * Keeps what the tests found under the common application data folder (/usr/share/QuateTo on
  * Linux), so each test starts without those files, and puts it back when disposed: files that were
- * there get their old bytes, files that were not are deleted, and the folder goes again if the tests
- * made it.
+ * there get their old bytes, files that were not are deleted, and folders the tests made go again
+ * when empty.
  */
 using Xunit;
 
@@ -19,12 +19,13 @@ sealed class KeptFiles : IDisposable
     public static readonly string Folder = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "QuateTo");
 
-    private readonly bool _folderFound = Directory.Exists(Folder);
     private readonly Dictionary<string, byte[]?> _found = [];
+    private readonly List<string> _newFolders;
 
     /// <summary>Remembers each file's bytes, or that it was missing, then deletes it.</summary>
     public KeptFiles(params string[] paths)
     {
+        _newFolders = paths.Select(p => Path.GetDirectoryName(p)!).Append(Folder).Distinct().Where(d => !Directory.Exists(d)).ToList();
         foreach (var path in paths)
         {
             _found[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;
@@ -37,6 +38,7 @@ sealed class KeptFiles : IDisposable
         foreach (var (path, bytes) in _found)
             if (bytes is not null) { Directory.CreateDirectory(Path.GetDirectoryName(path)!); File.WriteAllBytes(path, bytes); }
             else if (File.Exists(path)) File.Delete(path);
-        if (!_folderFound && Directory.Exists(Folder)) Directory.Delete(Folder, recursive: true);
+        foreach (var dir in _newFolders)
+            if (Directory.Exists(dir) && !Directory.EnumerateFileSystemEntries(dir).Any()) Directory.Delete(dir);
     }
 }
