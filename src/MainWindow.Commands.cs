@@ -4,6 +4,7 @@
  * renderer's DesignContext, so the canvas shows the label merged with that row; every print and
  * export gets the same row's context without the preview's sample names.
  */
+using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Windows;
 using Bratedex.LabelStudio.Models;
@@ -55,7 +56,7 @@ public partial class MainWindow
     }
 
     void PreviewRowStep_Click(object sender, RoutedEventArgs e) =>
-        _vm.PreviewRowDisplay += int.Parse((string)((FrameworkElement)sender).Tag);
+        _vm.PreviewRowDisplay += int.Parse((string)((FrameworkElement)sender).Tag, CultureInfo.InvariantCulture);
 
     // ───── Data ─────
 
