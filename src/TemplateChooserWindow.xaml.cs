@@ -227,7 +227,7 @@ public partial class TemplateChooserWindow : Window
             double w = PreviewHost.ActualWidth - 18, h = PreviewHost.ActualHeight - 18;
             if (w < 60 || h < 60) { w = 360; h = 280; }
 
-            PreviewImage.Source = TemplatePreviewRenderer.Render(t, w, h, printView: true, ctx: ctx);
+            PreviewImage.Source = TemplatePreviewRenderer.Render(t, w, h, withGuides: false, ctx: ctx);
         }
         catch
         {
