@@ -1,0 +1,109 @@
+/*
+ * Lays the physical labels of one print job out on pages. A template whose sheet layout is enabled
+ * gets pages of the sheet's size, filled row by row at SheetLayout.PositionMm; any other template
+ * gets one page per label at its media size. Label k of the job merges row rows[k / copies] (no row
+ * when there is no data, and the job is then one label) with the counter counterStart +
+ * counterStep × k, so every physical label carries its own number. LabelRenderer draws each label
+ * clipped to its die, on one layer only when a layer pass is given.
+ */
+using System.Windows;
+using System.Windows.Documents;
+using System.Windows.Media;
+using Bratedex.LabelStudio.Models;
+using Bratedex.LabelStudio.Rendering;
+using Bratedex.LabelStudio.Services;
+
+namespace Bratedex.LabelStudio.Printing;
+
+/// <summary>
+/// The pages of one pass of a job: the sheet's grid when the template has a sheet enabled,
+/// otherwise one label per page.
+/// </summary>
+public class SheetPaginator : DocumentPaginator
+{
+    private readonly LabelTemplate _template;
+    private readonly DataSource? _data;
+    private readonly int[] _rows;
+    private readonly int _copies;
+    private readonly long _counterStart;
+    private readonly int _counterStep;
+    private readonly LayerType? _layerFilter;
+    /// <summary>
+    /// Physical labels in the job: rows × copies, or the copies of one label without data.
+    /// </summary>
+    private readonly int _labels;
+    private readonly int _perPage;
+
+    /// <summary>
+    /// Copies must be at least 1. A null layerFilter draws every layer, as an ordinary print does.
+    /// </summary>
+    public SheetPaginator(LabelTemplate template, DataSource? data, int[] rows, int copies, long counterStart, int counterStep, LayerType? layerFilter)
+    {
+        _template = template;
+        _data = data;
+        _rows = rows;
+        _copies = copies;
+        _counterStart = counterStart;
+        _counterStep = counterStep;
+        _layerFilter = layerFilter;
+        _labels = (data is null ? 1 : rows.Length) * copies;
+        var sheet = template.Sheet;
+        _perPage = sheet.Enabled ? sheet.PerPage : 1;
+        PageSize = sheet.Enabled
+            ? new Size(Units.MmToDiu(sheet.PageWidthMm), Units.MmToDiu(sheet.PageHeightMm))
+            : new Size(Units.MmToDiu(template.Media.WidthMm), Units.MmToDiu(template.Media.HeightMm));
+    }
+
+    public override bool IsPageCountValid => true;
+
+    /// <summary>
+    /// Rounded up: 45 labels at 24 per page are 2 pages, the last one part-filled.
+    /// </summary>
+    public override int PageCount => (_labels + _perPage - 1) / _perPage;
+
+    public override Size PageSize { get; set; }
+
+    public override IDocumentPaginatorSource Source => null!;
+
+    /// <summary>
+    /// A white page with the labels of its positions drawn on it; positions past the last label
+    /// stay empty, and sheet outlines are drawn round every position on the ordinary passes only,
+    /// so no spot ink traces them.
+    /// </summary>
+    public override DocumentPage GetPage(int pageNumber)
+    {
+        var sheet = _template.Sheet;
+        var media = _template.Media;
+        var outline = LabelRenderer.BuildOuterDieGeometry(media)
+                      ?? new RectangleGeometry(new Rect(0, 0, Units.MmToDiu(media.WidthMm), Units.MmToDiu(media.HeightMm)));
+        var pen = new Pen(Brushes.LightGray, Units.MmToDiu(0.1));
+        var visual = new DrawingVisual();
+        using (var dc = visual.RenderOpen())
+        {
+            dc.DrawRectangle(Brushes.White, null, new Rect(PageSize));
+            for (int i = 0; i < _perPage; i++)
+            {
+                var label = pageNumber * _perPage + i;
+                var (x, y) = sheet.Enabled ? sheet.PositionMm(i, media.WidthMm, media.HeightMm) : (0, 0);
+                dc.PushTransform(new TranslateTransform(Units.MmToDiu(x), Units.MmToDiu(y)));
+                if (label < _labels)
+                    LabelRenderer.RenderLabel(dc, _template, ContextFor(label), _layerFilter, true);
+                if (sheet.Enabled && sheet.ShowOutlines && _layerFilter is null or LayerType.Standard)
+                    dc.DrawGeometry(null, pen, outline);
+                dc.Pop();
+            }
+        }
+        return new DocumentPage(visual, PageSize, new Rect(PageSize), new Rect(PageSize));
+    }
+
+    /// <summary>
+    /// Start 100, step 1 and 3 copies: the second row's labels count 103, 104 and 105.
+    /// </summary>
+    private MergeContext ContextFor(int label) => new()
+    {
+        Data = _data,
+        RowIndex = _data is null ? -1 : _rows[label / _copies],
+        Counter = _counterStart + (long)_counterStep * label,
+        CounterPadding = _template.CounterPadding,
+    };
+}
