@@ -3,7 +3,8 @@
  * sits the user's palette from AppSettings.MyColours: a click on a saved colour takes it, its
  * context menu removes it, and Save colour stores the current hex under a name asked for in a
  * prompt. The palette is redrawn on every MyColoursChanged while the control is loaded. The
- * eyedropper opens EyedropperOverlay over the window the control sits in and takes its PickedHex.
+ * eyedropper opens EyedropperOverlay over the window that opened the picker (else the one the
+ * control sits in) and takes its PickedHex.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -69,7 +70,9 @@ public partial class ColourEditor : UserControl
 
     void Eyedropper_Click(object sender, RoutedEventArgs e)
     {
-        var overlay = new EyedropperOverlay(Window.GetWindow(this));
+        // A picker opened from the designer covers the designer, whose label the artwork lookup knows.
+        var window = Window.GetWindow(this);
+        var overlay = new EyedropperOverlay(window.Owner ?? window);
         if (overlay.ShowDialog() == true && overlay.PickedHex is { } hex)
             Hex = hex;
     }
