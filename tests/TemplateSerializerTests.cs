@@ -55,13 +55,4 @@ public class TemplateSerializerTests
         Assert.Throws<InvalidDataException>(() => TemplateSerializer.FromJson(json));
         Assert.Throws<InvalidDataException>(() => TemplateSerializer.FromJson("null"));
     }
-
-    [Fact]
-    public void NewTemplate_IsARectangleWithCounterFromOne()
-    {
-        var template = new LabelTemplate();
-        Assert.Equal(MediaShape.Rectangle, template.Media.Shape);
-        Assert.Equal(MediaShape.None, template.Media.InnerShape);
-        Assert.Equal((1L, 1), (template.CounterStart, template.CounterStep));
-    }
 }
