@@ -193,7 +193,7 @@ public partial class MainWindow
                 _ => (null, null),
             };
             Add(binding);
-            foreach (Match m in Regex.Matches(text ?? "", @"\{([^{}]+)\}")) Add(m.Groups[1].Value);
+            foreach (Match m in MergeContext.TokenRegex.Matches(text ?? "")) Add(m.Groups[1].Value);
         }
         return names;
     }

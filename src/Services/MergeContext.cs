@@ -85,7 +85,7 @@ public class MergeContext
     /// Matches only innermost brace pairs: in "{{A}}" only "{A}" is replaced. Names may contain
     /// spaces, dots or colons.
     /// </summary>
-    private static readonly Regex TokenRegex = new(@"\{([^{}]+)\}", RegexOptions.Compiled);
+    internal static readonly Regex TokenRegex = new(@"\{([^{}]+)\}", RegexOptions.Compiled);
     /// <summary>
     /// Accepts "Counter", "counter+5" or "Counter + 5"; only addition matches, so "Counter-1" falls
     /// through to the column lookup.
