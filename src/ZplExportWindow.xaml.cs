@@ -147,7 +147,7 @@ public partial class ZplExportWindow : Window
             // when set, else the direct-queue model hint, else the default model. Validated against the
             // actual media form as well, not the form the block will switch it to: a CONTINUOUS request
             // is still validated against the pre-block DIE_CUT_LABEL the printer is left in at job start.
-            var model = ModelFromSetting(AppSettings.Current.TargetPrinter) ??
+            var model = EscLabel.InferModel(AppSettings.Current.TargetPrinter) ??
                         (IsQueueTarget ? EscLabel.InferModel(QueueBox?.Text) : null) ??
                         default(PrinterModel);
             // Each warning is added to the export's own warning list, so it appears in

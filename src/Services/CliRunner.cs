@@ -264,7 +264,8 @@ public static class CliRunner
         {
             // Each PDF page is its own job: the waybill image goes into the template's Image element and the
             // label is printed — one label per page, in order.
-            var pagesPng = PdfImageImporter.RenderAllPagesAsync(file).GetAwaiter().GetResult();
+            // Task.Run keeps the rendering's awaits off this thread's dispatcher, which the wait blocks.
+            var pagesPng = Task.Run(() => PdfImageImporter.RenderAllPagesAsync(file)).GetAwaiter().GetResult();
             var pages = 0;
             foreach (var png in pagesPng)
             {
@@ -345,8 +346,8 @@ public static class CliRunner
         // With neither --data nor an embedded path, the job prints without data.
         if (dataPath is null)
             return null;
-        // A missing file fails the whole job before anything prints.
-        if (!File.Exists(dataPath))
+        // A missing file fails the whole job before anything prints; a web address is fetched by DataSource.Load.
+        if (!DataSource.IsUrl(dataPath) && !File.Exists(dataPath))
             throw new FileNotFoundException("Data file not found: " + dataPath);
         // --sheet wins over the sheet embedded with template.DataFilePath — lets one .bratedex serve several
         // sheet variants of the same file. A non-Excel source ignores this entirely.
