@@ -4,8 +4,9 @@
  * named queue, or the default one, on an STA thread of their own when the caller's is not. Every
  * entry point ends in WritePages, which rasters PDF-backed images, writes each pass's SheetPaginator
  * pages into an XPS job at the page's own size and logs the labels to PrintHistory with the
- * printer's serial. The counter runs by CounterStep per physical label; only PrintRun writes it
- * back, into each design's file, while the others leave template.CounterStart alone.
+ * printer's serial. The counter runs by CounterStep per label, each cut of a multi-cut piece
+ * counting as one; only PrintRun writes it back, into each design's file, while the others leave
+ * template.CounterStart alone.
  */
 using System.Printing;
 using System.Runtime.ExceptionServices;
@@ -128,10 +129,14 @@ public static class PrintService
     }
 
     /// <summary>
-    /// Start 100, step 1, two rows at 3 copies: 6 labels, so the next job starts at 106.
+    /// Start 100, step 1, two rows at 3 copies: 6 labels, so the next job starts at 106. Every cut
+    /// of a multi-cut piece counts: three rows on two cuts are two pieces and four counts a copy.
     /// </summary>
     private static long NextCounter(LabelTemplate template, DataSource? data, IReadOnlyList<int> rows, int copies)
-        => template.CounterStart + (long)template.CounterStep * (data is null ? 1 : rows.Count) * Math.Max(1, copies);
+    {
+        var cuts = Math.Max(1, template.Media.MultiCutsMm.Count);
+        return template.CounterStart + (long)template.CounterStep * cuts * (data is null ? 1 : (rows.Count + cuts - 1) / cuts) * Math.Max(1, copies);
+    }
 
     /// <summary>
     /// The printer and settings the user picks in WPF's print dialog; null when cancelled.

@@ -1,10 +1,12 @@
 /*
  * Lays the physical labels of one print job out on pages. A template whose sheet layout is enabled
  * gets pages of the sheet's size, filled row by row at SheetLayout.PositionMm; any other template
- * gets one page per label at its media size. Label k of the job merges row rows[k / copies] (no row
- * when there is no data, and the job is then one label) with the counter counterStart +
- * counterStep × k, so every physical label carries its own number. LabelRenderer draws each label
- * clipped to its die, on one layer only when a layer pass is given.
+ * gets one page per web of its media: one label at its media size, or the ups of a multi-up web at
+ * their margins and pitches. A label of a multi-cut media is one piece holding one row per cut, so
+ * label k of the job merges row rows[k / copies × cuts] (no row when there is no data, and the job
+ * is then one label) with the counter counterStart + counterStep × cuts × k, and LabelRenderer's
+ * ForCut moves both on for each further cut. LabelRenderer draws each label clipped to its die, on
+ * one layer only when a layer pass is given.
  */
 using System.Windows;
 using System.Windows.Documents;
@@ -17,7 +19,7 @@ namespace Bratedex.LabelStudio.Printing;
 
 /// <summary>
 /// The pages of one pass of a job: the sheet's grid when the template has a sheet enabled,
-/// otherwise one label per page.
+/// otherwise one web of the media per page.
 /// </summary>
 public class SheetPaginator : DocumentPaginator
 {
@@ -28,8 +30,11 @@ public class SheetPaginator : DocumentPaginator
     private readonly long _counterStart;
     private readonly int _counterStep;
     private readonly LayerType? _layerFilter;
+    /// <summary>Cuts of the media's multi-cut array; 1 for an ordinary label.</summary>
+    private readonly int _cuts;
     /// <summary>
-    /// Physical labels in the job: rows × copies, or the copies of one label without data.
+    /// Physical labels in the job: the pieces the rows fill, cuts rows to a piece, × copies, or the
+    /// copies of one label without data.
     /// </summary>
     private readonly int _labels;
     private readonly int _perPage;
@@ -46,13 +51,30 @@ public class SheetPaginator : DocumentPaginator
         _counterStart = counterStart;
         _counterStep = counterStep;
         _layerFilter = layerFilter;
-        _labels = (data is null ? 1 : rows.Length) * copies;
+        var media = template.Media;
+        _cuts = Math.Max(1, media.MultiCutsMm.Count);
+        _labels = (data is null ? 1 : (rows.Length + _cuts - 1) / _cuts) * copies;
         var sheet = template.Sheet;
-        _perPage = sheet.Enabled ? sheet.PerPage : 1;
+        _perPage = sheet.Enabled ? sheet.PerPage : media.UpsAcrossCount * media.UpsDownCount;
         PageSize = sheet.Enabled
             ? new Size(Units.MmToDiu(sheet.PageWidthMm), Units.MmToDiu(sheet.PageHeightMm))
-            : new Size(Units.MmToDiu(template.Media.WidthMm), Units.MmToDiu(template.Media.HeightMm));
+            : new Size(Units.MmToDiu(WebMm(media.UpsAcrossCount, media.WebWidthMm, media.UpsLeftMarginMm, media.UpsPitchXMm, media.WidthMm)),
+                       Units.MmToDiu(WebMm(media.UpsDownCount, media.WebHeightMm, media.UpsTopMarginMm, media.UpsPitchYMm, media.HeightMm)));
     }
+
+    /// <summary>
+    /// The web along one axis: the label itself with one up, else the recorded web size, or where
+    /// the last up ends when none is recorded.
+    /// </summary>
+    private static double WebMm(int ups, double webMm, double marginMm, double pitchMm, double labelMm) =>
+        ups <= 1 ? labelMm : webMm > 0 ? webMm : UpMm(ups - 1, ups, marginMm, pitchMm, labelMm) + labelMm;
+
+    /// <summary>
+    /// Where up index starts along one axis: the margin plus index pitches, the label size when the
+    /// pitch is 0; a single up sits at 0.
+    /// </summary>
+    private static double UpMm(int index, int ups, double marginMm, double pitchMm, double labelMm) =>
+        ups <= 1 ? 0 : marginMm + index * (pitchMm > 0 ? pitchMm : labelMm);
 
     public override bool IsPageCountValid => true;
 
@@ -84,7 +106,10 @@ public class SheetPaginator : DocumentPaginator
             for (int i = 0; i < _perPage; i++)
             {
                 var label = pageNumber * _perPage + i;
-                var (x, y) = sheet.Enabled ? sheet.PositionMm(i, media.WidthMm, media.HeightMm) : (0, 0);
+                var (x, y) = sheet.Enabled
+                    ? sheet.PositionMm(i, media.WidthMm, media.HeightMm)
+                    : (UpMm(i % media.UpsAcrossCount, media.UpsAcrossCount, media.UpsLeftMarginMm, media.UpsPitchXMm, media.WidthMm),
+                       UpMm(i / media.UpsAcrossCount, media.UpsDownCount, media.UpsTopMarginMm, media.UpsPitchYMm, media.HeightMm));
                 dc.PushTransform(new TranslateTransform(Units.MmToDiu(x), Units.MmToDiu(y)));
                 if (label < _labels)
                     LabelRenderer.RenderLabel(dc, _template, ContextFor(label), _layerFilter, true);
@@ -97,13 +122,14 @@ public class SheetPaginator : DocumentPaginator
     }
 
     /// <summary>
-    /// Start 100, step 1 and 3 copies: the second row's labels count 103, 104 and 105.
+    /// Start 100, step 1 and 3 copies: the second row's labels count 103, 104 and 105. With two
+    /// cuts the second piece starts at the third row and counts 106, 108 and 110.
     /// </summary>
     private MergeContext ContextFor(int label) => new()
     {
         Data = _data,
-        RowIndex = _data is null ? -1 : _rows[label / _copies],
-        Counter = _counterStart + (long)_counterStep * label,
+        RowIndex = _data is null ? -1 : _rows[label / _copies * _cuts],
+        Counter = _counterStart + (long)_counterStep * _cuts * label,
         CounterPadding = _template.CounterPadding,
     };
 }
