@@ -310,7 +310,7 @@ public class MediaDefinition : ObservableObject
     {
         BratedexCode = BratedexCode, LabelType = LabelType, Description = Description,
         WidthMm = WidthMm, HeightMm = HeightMm, Shape = Shape, CornerRadiusMm = CornerRadiusMm, GapMm = GapMm,
-        LeftOffsetMm = LeftOffsetMm,
+        LeftOffsetMm = LeftOffsetMm, CostPerLabelRand = CostPerLabelRand,
         UpsAcrossCount = UpsAcrossCount, UpsPitchXMm = UpsPitchXMm, UpsLeftMarginMm = UpsLeftMarginMm, WebWidthMm = WebWidthMm,
         UpsDownCount = UpsDownCount, UpsPitchYMm = UpsPitchYMm, UpsTopMarginMm = UpsTopMarginMm, WebHeightMm = WebHeightMm, BackgroundColour = BackgroundColour,
         InnerShape = InnerShape, InnerWidthMm = InnerWidthMm, InnerHeightMm = InnerHeightMm,
