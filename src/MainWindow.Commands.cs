@@ -205,7 +205,7 @@ public partial class MainWindow
 
     /// <summary>The layout is summed up for the labels the next print makes: every data row, or the copies.</summary>
     void SheetLayout_Click(object sender, RoutedEventArgs e) =>
-        new SheetLayoutWindow(_vm.Template, (_vm.Data?.Rows.Count ?? 1) * _vm.Copies) { Owner = this }.ShowDialog();
+        new SheetLayoutWindow(_vm.Template, _vm.Data?.Rows.Count ?? _vm.Copies) { Owner = this }.ShowDialog();
 
     void PrintHistory_Click(object sender, RoutedEventArgs e) => new PrintHistoryWindow { Owner = this }.ShowDialog();
 
