@@ -159,11 +159,11 @@ public partial class MainWindow
             var fields = FieldNames(template);
             if (fields.Count > 0)
             {
-                var prompt = new PromptWindow(fields.Select(f => (f, LabelRenderer.DesignContext?.Resolve(f, "") ?? "")).ToList()) { Owner = this };
+                var prompt = new PromptWindow(fields.Select(f => (f, PreviewContext().Resolve(f, ""))).ToList()) { Owner = this };
                 if (prompt.ShowDialog() != true) return;
                 var table = new RecordTable { Columns = fields };
                 table.Rows.Add(new RecordRow { Values = [.. prompt.Values] });
-                ctx = MergeContext.FromRow(table, 0, template.CounterStart);
+                ctx = new MergeContext { Data = DataSource.FromRecords(table), RowIndex = 0, Counter = template.CounterStart, CounterPadding = template.CounterPadding };
             }
             PrintService.Print(template, _vm.Copies, ctx, "Single");
             if (MergeContext.UsesCounter(template)) template.CounterStart += (long)template.CounterStep * _vm.Copies;
