@@ -198,6 +198,8 @@ public partial class MainWindow
     {
         if (_drag is not { } drag || _vm.SelectedElement is not { } element) return;
         var at = PointerMm(e);
+        // Capturing the mouse raises a move where the drag started: a click alone leaves the element where it is.
+        if (at == drag.Start) return;
         element.XMm = Snap(drag.X + at.X - drag.Start.X);
         element.YMm = Snap(drag.Y + at.Y - drag.Start.Y);
     }
