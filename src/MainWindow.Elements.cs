@@ -342,12 +342,12 @@ public partial class MainWindow
 
     /// <summary>
     /// The colour of the picture's own pixels under a screen point, averaged over span × span source
-    /// pixels, when the topmost element there is an unrotated image; null elsewhere, so the
-    /// eyedropper reads the screen instead.
+    /// pixels, when the eyedropper covers the designer, the topmost element there is an unrotated
+    /// image and those pixels are opaque; null elsewhere, so the eyedropper reads the screen instead.
     /// </summary>
     Color? ArtworkAt(Point screen, int span)
     {
-        if (!IsVisible) return null;
+        if (!IsVisible || !OwnedWindows.OfType<EyedropperOverlay>().Any()) return null;
         var p = LabelCanvas.PointFromScreen(screen);
         var mm = new Point(p.X / ScreenPerMm, p.Y / ScreenPerMm);
         if (ElementAt(mm) is not ImageElement { Hidden: false, RotationDeg: 0 } image
@@ -361,7 +361,7 @@ public partial class MainWindow
         var pixels = new byte[w * h * 4];
         bgra.CopyPixels(new Int32Rect(x0, y0, w, h), pixels, w * 4, 0);
         double b = 0, g = 0, r = 0;
-        for (int i = 0; i < pixels.Length; i += 4) { b += pixels[i]; g += pixels[i + 1]; r += pixels[i + 2]; }
+        for (int i = 0; i < pixels.Length; i += 4) { if (pixels[i + 3] < 255) return null; b += pixels[i]; g += pixels[i + 1]; r += pixels[i + 2]; }
         int n = w * h;
         return Color.FromRgb((byte)Math.Round(r / n), (byte)Math.Round(g / n), (byte)Math.Round(b / n));
     }
