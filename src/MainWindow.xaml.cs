@@ -2,7 +2,8 @@
  * The designer window's core: the start (recovery snapshot, welcome window), the file commands
  * (new, open, recent, save, save as, save as my template, choose template), the title and undo
  * state kept in MainViewModel, the canvas that draws the template at the zoom with its die lines,
- * the media panel, the licence banner and the view settings. The element editing lives in
+ * the media panel, the licence banner, the view settings and the typed value written before a
+ * menu item or command acts. The element editing lives in
  * MainWindow.Elements.cs and the data, print, export and tool commands in MainWindow.Commands.cs;
  * both work through the members here: _vm, _undo, Redraw, ScreenPerMm and the canvas elements
  * LabelCanvas, LabelImage and DieOverlay.
@@ -79,6 +80,13 @@ public partial class MainWindow : Window
     }
 
     void DesignContextChanged(object? sender, EventArgs e) => Redraw();
+
+    /// <summary>
+    /// Writes the box being typed in to its binding before a menu item or command acts: a box writes
+    /// when it loses focus, and the menu, a focus scope of its own, leaves it focused.
+    /// </summary>
+    void CommitTypedText(object sender, RoutedEventArgs e) =>
+        (FocusManager.GetFocusedElement(this) as TextBox)?.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
 
     // ───── Start ─────
 
