@@ -34,9 +34,10 @@ public partial class App : Application
         bool openedViaFile = e.Args.Length == 1
             && File.Exists(e.Args[0])
             && e.Args[0].EndsWith(".bratedex", StringComparison.OrdinalIgnoreCase);
-        // This flag is set before Show, and the template is opened only after the window is shown.
+        // This flag is set before Show, and the template is opened only after the window is shown,
+        // by Start, which first offers the recovery snapshot as a normal start does.
         main.SuppressWelcome = openedViaFile;
         main.Show();
-        if (openedViaFile) main.OpenTemplateFile(e.Args[0]);
+        if (openedViaFile) main.Start(e.Args[0]);
     }
 }

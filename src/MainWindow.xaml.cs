@@ -34,7 +34,7 @@ public partial class MainWindow : Window
     /// <summary>Set while the printer picker is filled, so filling it does not overwrite the setting.</summary>
     bool _fillingPrinters;
 
-    /// <summary>Set by App before Show when a file was passed: no recovery offer and no welcome window.</summary>
+    /// <summary>Set by App before Show when a file was passed: App runs Start with the file, no welcome window.</summary>
     public bool SuppressWelcome { get; set; }
 
     /// <summary>The user's own templates, the folder TemplateChooserWindow lists under "My templates".</summary>
@@ -92,9 +92,10 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Runs once the window is on screen: reopens a recovery snapshot when the user wants it,
-    /// otherwise shows the welcome window (unless switched off) and acts on its choice.
+    /// otherwise opens the file the program was started with, if any, or shows the welcome window
+    /// (unless switched off) and acts on its choice.
     /// </summary>
-    void Start()
+    public void Start(string? file = null)
     {
         if (AutoSave.TryRead() is { } snapshot)
         {
@@ -110,6 +111,7 @@ public partial class MainWindow : Window
             AutoSave.Clear();
         }
 
+        if (file is not null) { OpenTemplateFile(file); return; }
         if (!AppSettings.Current.ShowWelcome) return;
         var welcome = new WelcomeWindow { Owner = this };
         if (welcome.ShowDialog() != true) return;
