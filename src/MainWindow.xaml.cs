@@ -2,7 +2,8 @@
  * The designer window's core: the start (recovery snapshot, welcome window), the file commands
  * (new, open, recent, save, save as, save as my template, choose template), the title and undo
  * state kept in MainViewModel, the canvas that draws the template at the zoom with its die lines,
- * the media panel, the licence banner and the view settings. The element editing lives in
+ * the media panel, the licence banner, the view settings and the typed value written before a
+ * menu item or command acts. The element editing lives in
  * MainWindow.Elements.cs and the data, print, export and tool commands in MainWindow.Commands.cs;
  * both work through the members here: _vm, _undo, Redraw, ScreenPerMm and the canvas elements
  * LabelCanvas, LabelImage and DieOverlay.
@@ -33,7 +34,7 @@ public partial class MainWindow : Window
     /// <summary>Set while the printer picker is filled, so filling it does not overwrite the setting.</summary>
     bool _fillingPrinters;
 
-    /// <summary>Set by App before Show when a file was passed: no recovery offer and no welcome window.</summary>
+    /// <summary>Set by App before Show when a file was passed: App runs Start with the file, no welcome window.</summary>
     public bool SuppressWelcome { get; set; }
 
     /// <summary>The user's own templates, the folder TemplateChooserWindow lists under "My templates".</summary>
@@ -80,13 +81,21 @@ public partial class MainWindow : Window
 
     void DesignContextChanged(object? sender, EventArgs e) => Redraw();
 
+    /// <summary>
+    /// Writes the box being typed in to its binding before a menu item or command acts: a box writes
+    /// when it loses focus, and the menu, a focus scope of its own, leaves it focused.
+    /// </summary>
+    void CommitTypedText(object sender, RoutedEventArgs e) =>
+        (FocusManager.GetFocusedElement(this) as TextBox)?.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+
     // ───── Start ─────
 
     /// <summary>
     /// Runs once the window is on screen: reopens a recovery snapshot when the user wants it,
-    /// otherwise shows the welcome window (unless switched off) and acts on its choice.
+    /// otherwise opens the file the program was started with, if any, or shows the welcome window
+    /// (unless switched off) and acts on its choice.
     /// </summary>
-    void Start()
+    public void Start(string? file = null)
     {
         if (AutoSave.TryRead() is { } snapshot)
         {
@@ -102,6 +111,7 @@ public partial class MainWindow : Window
             AutoSave.Clear();
         }
 
+        if (file is not null) { OpenTemplateFile(file); return; }
         if (!AppSettings.Current.ShowWelcome) return;
         var welcome = new WelcomeWindow { Owner = this };
         if (welcome.ShowDialog() != true) return;
