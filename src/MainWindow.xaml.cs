@@ -46,6 +46,12 @@ public partial class MainWindow : Window
         InitializeComponent();
         DataContext = _vm;
         MediaShapeCombo.ItemsSource = Enum.GetValues<MediaShape>();
+        LayerCombo.ItemsSource = Enum.GetValues<LayerType>();
+        AlignmentCombo.ItemsSource = Enum.GetValues<TextAlign>();
+        SymbologyCombo.ItemsSource = Enum.GetValues<BarcodeSymbology>();
+        PlaceholderKindCombo.ItemsSource = Enum.GetValues<PlaceholderKind>();
+        FitCombo.ItemsSource = Enum.GetValues<ImageFit>();
+        ShapeKindCombo.ItemsSource = Enum.GetValues<ShapeKind>();
 
         _undo.StateChanged += (_, _) =>
         {
