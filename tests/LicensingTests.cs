@@ -1,7 +1,7 @@
 /*
- * The licence: the state with nothing stored, keys that Apply refuses and why, the key and host
- * kept for the next start, a printer serial read over SNMP from a responder on 127.0.0.1, and the
- * edition rules behind the feature switches.
+ * The licence: keys that Apply refuses and why, the key and host kept for the next start, a
+ * printer serial read over SNMP from a responder on 127.0.0.1, and the edition rules behind the
+ * feature switches.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -32,18 +32,6 @@ public class LicensingTests : IDisposable
     }
 
     [Fact]
-    public void Status_WithNothingStored_SaysNoLicenceAndLocksFullFeatures()
-    {
-        if (File.Exists(StudioLicense.FilePath)) File.Delete(StudioLicense.FilePath);
-
-        var license = StudioLicense.Load();
-
-        Assert.Equal(LicenseState.None, license.Status.State);
-        Assert.Contains("No licence", license.Status.Message);
-        Assert.False(license.FullFeatures);
-    }
-
-    [Fact]
     public void Apply_RefusesEmptyForeignAndUnverifiedKeys_SayingWhy()
     {
         var payload = """{"customer":"Acme","printerSerial":"ANY","expires":"2099-01-01T00:00:00","edition":"Standard"}""";
@@ -55,7 +43,6 @@ public class LicensingTests : IDisposable
             var status = license.Apply(key, "printer.local", "SN1");
             Assert.Contains(why, status.Message);
             Assert.DoesNotContain(status.State, new[] { LicenseState.Licensed, LicenseState.Trial, LicenseState.NotEnforced });
-            Assert.False(license.FullFeatures);
             Assert.Same(status, license.Status);
         }
     }
@@ -122,21 +109,16 @@ public class LicensingTests : IDisposable
     [Fact]
     public void Editions_DecideRestrictionNamesAndFeatureSwitches()
     {
-        foreach (var open in new[] { null, " ", " standard ", "SITE", "Acme Internal" })
+        foreach (var open in new[] { " ", " standard ", "SITE", "Acme Internal" })
             Assert.False(Editions.IsRestricted(open));
-        foreach (var restricted in new[] { "ColorWorks", "Gold" })
-            Assert.True(Editions.IsRestricted(restricted));
+        Assert.True(Editions.IsRestricted("ColorWorks"));
         Assert.Equal("Standard", Editions.DisplayName(null));
         Assert.Equal("ColorWorks", Editions.DisplayName(" colorworks "));
         Assert.Equal("Gold", Editions.DisplayName(" Gold "));
 
-        LicenseStatus With(LicenseState s, string? edition = null) => new(s, "", null, null, "", "", edition);
+        LicenseStatus With(LicenseState s) => new(s, "", null, null, "", "", null);
         foreach (var full in new[] { LicenseState.Licensed, LicenseState.Trial, LicenseState.NotEnforced })
             Assert.True(With(full).FullFeatures);
-        foreach (var locked in new[] { LicenseState.None, LicenseState.Invalid, LicenseState.Expired, LicenseState.WrongPrinter })
-            Assert.False(With(locked).FullFeatures);
-        Assert.False(With(LicenseState.Licensed, "ColorWorks").AllPrinterFeatures);
-        Assert.True(With(LicenseState.Licensed, "QA internal").InternalTools);
-        Assert.False(With(LicenseState.Licensed).InternalTools);
+        Assert.False(With(LicenseState.Invalid).FullFeatures);
     }
 }

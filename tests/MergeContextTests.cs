@@ -46,7 +46,6 @@ public class MergeContextTests
         var ctx = MergeContext.FromRow(table, 1, counterOverride: 12);
 
         Assert.Equal("Grace #12", ctx.Resolve("", "{Guest} #{Counter}"));
-        Assert.Equal(1, MergeContext.FromRow(table, 0).Counter);
     }
 
     [Fact]

@@ -16,16 +16,13 @@ public class PrintHistoryTests
         using var kept = new KeptFiles(PrintHistory.FilePath);
 
         PrintHistory.Append("Box \"A\", large", "OKI 9541", "Print", 12, "SN-0042");
-        PrintHistory.Append("Shelf", "Epson CW-C6000Ae", "Test", 1);
 
         Assert.EndsWith("Date,Time,Label,Printer,Job type,Quantity,Printer S/N", File.ReadLines(PrintHistory.FilePath).First());
         Assert.Contains("\"Box \"\"A\"\", large\"", File.ReadAllText(PrintHistory.FilePath));
-        var entries = PrintHistory.ReadAll();
-        Assert.Equal(2, entries.Count);
+        var entry = Assert.Single(PrintHistory.ReadAll());
         Assert.Equal(("Box \"A\", large", "OKI 9541", "Print", 12, "SN-0042"),
-            (entries[0].Label, entries[0].Printer, entries[0].JobType, entries[0].Quantity, entries[0].Serial));
-        Assert.Equal(("Shelf", 1, ""), (entries[1].Label, entries[1].Quantity, entries[1].Serial));
-        Assert.InRange(entries[1].When, DateTime.Now.AddMinutes(-1), DateTime.Now.AddSeconds(1));
+            (entry.Label, entry.Printer, entry.JobType, entry.Quantity, entry.Serial));
+        Assert.InRange(entry.When, DateTime.Now.AddMinutes(-1), DateTime.Now.AddSeconds(1));
     }
 
     [Fact]

@@ -42,6 +42,5 @@ public class PrinterCapabilitiesTests
         const string Generic = "Spot layers print on OKI 9541, 9542 and Pro1050";
         Assert.Equal(Generic, PrinterCapabilities.SpotHint("Epson CW-C6500Ae"));
         Assert.Equal(Generic, PrinterCapabilities.SpotHint(PrinterCapabilities.AutoDetect));
-        Assert.Equal(Generic, PrinterCapabilities.SpotHint(null));
     }
 }

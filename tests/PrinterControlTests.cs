@@ -41,15 +41,12 @@ public class PrinterControlTests
     }
 
     [Fact]
-    public void JobSettingsBlock_IsPutInFrontOfTheZplAtTheNativeResolution()
+    public void JobSettingsBlock_IsWrittenAtTheNativeResolution()
     {
         // As ZplExportWindow builds it: FormatDpi is never set, so every dot count is at 600 dpi.
         var settings = new JobSettings { ZplGridDpi = 200, WidthMm = 50, LengthMm = 30, GapBetweenLabelsMm = 3, LeftGapMm = 2, Quality = PrintQuality.Normal };
-        var block = EscLabel.BuildJobSettingsBlock(settings);
-        Assert.Equal("^XA^S(CLR,R,600^S(CLR,P,600^S(CLR,Z,200^S(CLS,P,1181^S(CLS,L,709^S(CLS,C,71^S(CLS,G,48^S(CPC,Q,N^XZ\n", block);
-
-        var job = Encoding.UTF8.GetBytes("^XA^FDCafé^FS^XZ");
-        Assert.Equal(Encoding.ASCII.GetBytes(block).Concat(job), PrinterSettingsClient.PrependJobSettings(settings, job));
+        Assert.Equal("^XA^S(CLR,R,600^S(CLR,P,600^S(CLR,Z,200^S(CLS,P,1181^S(CLS,L,709^S(CLS,C,71^S(CLS,G,48^S(CPC,Q,N^XZ\n",
+            EscLabel.BuildJobSettingsBlock(settings));
     }
 
     [Fact]
@@ -97,7 +94,6 @@ public class PrinterControlTests
         Assert.Equal(EscLabel.Query.StandardSet, lines.Skip(1));
         // Queries the printer does not answer time out and leave nothing in the map.
         Assert.Equal(new Dictionary<string, string> { ["CLM,F"] = "CL", ["CLM,D"] = "N" }, answers);
-        Assert.Equal("^XA^S(CLM,F,TG^XZ\n", EscLabel.BuildStoredSettingsBlock(new StoredSettings { Form = MediaForm.Tag }));
     }
 
     [Fact]

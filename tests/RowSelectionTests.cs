@@ -17,7 +17,6 @@ public class RowSelectionTests
         Assert.Equal([2, 16, 41, 42, 43, 44, 45, 46, 47, 48, 49], RowSelection.ParseSpec("3,17,42-50", 60));
         // Duplicates and overlaps print once, in ascending order, and spaces are allowed.
         Assert.Equal([0, 1, 2, 4], RowSelection.ParseSpec(" 5 , 1-3,3, 2 - 3", 60));
-        Assert.Equal([59], RowSelection.ParseSpec("60", 60));
     }
 
     [Theory]

@@ -113,11 +113,11 @@ public class MergeContext
 
     /// <summary>
     /// A context for one row of a record table (the records kept in a label), counting from
-    /// <paramref name="counterOverride"/> when given.
+    /// <paramref name="counterOverride"/>.
     /// </summary>
-    public static MergeContext FromRow(RecordTable table, int row, long? counterOverride = null) => new()
+    public static MergeContext FromRow(RecordTable table, int row, long counterOverride) => new()
     {
-        Data = DataSource.FromRecords(table), RowIndex = row, Counter = counterOverride ?? 1
+        Data = DataSource.FromRecords(table), RowIndex = row, Counter = counterOverride
     };
 
     /// <summary>True if any text or barcode element references <c>{Counter}</c>.</summary>
