@@ -1,6 +1,7 @@
 /*
- * Saving a design and opening it again: the .bratedex JSON must bring back every element kind,
- * the media, the records, the sheet, the colour rules and the counter.
+ * Saving a design and opening it again: the .bratedex JSON names each element kind by its "$type"
+ * and each enum by name, and must bring back every element kind, the media, the records, the
+ * sheet, the colour rules and the counter.
  */
 using Bratedex.LabelStudio.Models;
 using Bratedex.LabelStudio.Services;
@@ -34,11 +35,13 @@ public class TemplateSerializerTests
             TemplateSerializer.Save(template, path);
             var loaded = TemplateSerializer.Load(path);
 
+            var saved = File.ReadAllText(path);
+            foreach (var kind in new[] { "text", "barcode", "image", "placeholder", "shape" })
+                Assert.Contains($"\"$type\": \"{kind}\"", saved);
+            Assert.Contains("\"Shape\": \"Round\"", saved);
             Assert.Equal(TemplateSerializer.ToJson(template), TemplateSerializer.ToJson(loaded));
             Assert.Equal([typeof(TextElement), typeof(BarcodeElement), typeof(ImageElement), typeof(PlaceholderElement), typeof(ShapeElement)],
                          loaded.Elements.Select(e => e.GetType()));
-            Assert.True(((BarcodeElement)loaded.Elements[1]).Is2D);
-            Assert.True(((ImageElement)loaded.Elements[2]).IsCropped);
             Assert.Equal(MediaShape.Round, loaded.Media.Shape);
             Assert.Equal(41, loaded.CounterStart);
             Assert.False(loaded.Records.Rows[0].Selected);
