@@ -1,6 +1,6 @@
 /*
- * The media catalogue: sizes saved through the designer join the shipped list unless they repeat a
- * shipped size within 0.05 mm, and saving an empty local list removes the local file.
+ * The media catalogue: sizes saved through the designer, with their cost, join the shipped list
+ * unless they repeat a shipped size within 0.05 mm, and saving an empty local list removes the local file.
  */
 using Bratedex.LabelStudio.Models;
 using Bratedex.LabelStudio.Services;
@@ -17,7 +17,8 @@ public class MediaCatalogueTests
         using var kept = new KeptFiles(MediaCatalogue.LocalPath);
         var shipped = MediaCatalogue.LoadShipped();
 
-        Assert.Null(MediaCatalogue.Append(new MediaDefinition { Description = "Jar lid", WidthMm = 63, HeightMm = 38, Shape = MediaShape.Round }));
+        // The designer saves a copy of the label's media, its cost included.
+        Assert.Null(MediaCatalogue.Append(new MediaDefinition { Description = "Jar lid", WidthMm = 63, HeightMm = 38, Shape = MediaShape.Round, CostPerLabelRand = 0.35 }.Clone()));
         Assert.Null(MediaCatalogue.Append(new MediaDefinition { Description = "Same as shipped", WidthMm = 100.04, HeightMm = 149.96 }));
         Assert.Null(MediaCatalogue.Append(new MediaDefinition { Description = "Just off", WidthMm = 100.1, HeightMm = 150 }));
 
@@ -25,7 +26,7 @@ public class MediaCatalogueTests
         var all = MediaCatalogue.Load();
         Assert.Equal(shipped.Count + 2, all.Count);
         Assert.Equal(["Jar lid", "Just off"], all.Skip(shipped.Count).Select(m => m.Description));
-        Assert.Equal(MediaShape.Round, all[shipped.Count].Shape);
+        Assert.Equal((MediaShape.Round, 0.35), (all[shipped.Count].Shape, all[shipped.Count].CostPerLabelRand));
     }
 
     [Fact]
