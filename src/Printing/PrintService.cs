@@ -134,8 +134,8 @@ public static class PrintService
     /// </summary>
     private static long NextCounter(LabelTemplate template, DataSource? data, IReadOnlyList<int> rows, int copies)
     {
-        var cuts = Math.Max(1, template.Media.MultiCutsMm.Count);
-        return template.CounterStart + (long)template.CounterStep * cuts * (data is null ? 1 : (rows.Count + cuts - 1) / cuts) * Math.Max(1, copies);
+        var (labels, cuts) = SheetPaginator.Count(template.Media, data, rows.Count, Math.Max(1, copies));
+        return template.CounterStart + (long)template.CounterStep * cuts * labels;
     }
 
     /// <summary>

@@ -30,12 +30,7 @@ public class SheetPaginator : DocumentPaginator
     private readonly long _counterStart;
     private readonly int _counterStep;
     private readonly LayerType? _layerFilter;
-    /// <summary>Cuts of the media's multi-cut array; 1 for an ordinary label.</summary>
     private readonly int _cuts;
-    /// <summary>
-    /// Physical labels in the job: the pieces the rows fill, cuts rows to a piece, × copies, or the
-    /// copies of one label without data.
-    /// </summary>
     private readonly int _labels;
     private readonly int _perPage;
 
@@ -52,14 +47,23 @@ public class SheetPaginator : DocumentPaginator
         _counterStep = counterStep;
         _layerFilter = layerFilter;
         var media = template.Media;
-        _cuts = Math.Max(1, media.MultiCutsMm.Count);
-        _labels = (data is null ? 1 : (rows.Length + _cuts - 1) / _cuts) * copies;
+        (_labels, _cuts) = Count(media, data, rows.Length, copies);
         var sheet = template.Sheet;
         _perPage = sheet.Enabled ? sheet.PerPage : media.UpsAcrossCount * media.UpsDownCount;
         PageSize = sheet.Enabled
             ? new Size(Units.MmToDiu(sheet.PageWidthMm), Units.MmToDiu(sheet.PageHeightMm))
             : new Size(Units.MmToDiu(WebMm(media.UpsAcrossCount, media.WebWidthMm, media.UpsLeftMarginMm, media.UpsPitchXMm, media.WidthMm)),
                        Units.MmToDiu(WebMm(media.UpsDownCount, media.WebHeightMm, media.UpsTopMarginMm, media.UpsPitchYMm, media.HeightMm)));
+    }
+
+    /// <summary>
+    /// Physical labels in a job and the cuts of each: the pieces the rows fill, cuts rows to a
+    /// piece, × copies, or the copies of one label without data; an ordinary label is one cut.
+    /// </summary>
+    internal static (int Labels, int Cuts) Count(MediaDefinition media, DataSource? data, int rows, int copies)
+    {
+        var cuts = Math.Max(1, media.MultiCutsMm.Count);
+        return ((data is null ? 1 : (rows + cuts - 1) / cuts) * copies, cuts);
     }
 
     /// <summary>
