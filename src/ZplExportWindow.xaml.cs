@@ -173,6 +173,17 @@ public partial class ZplExportWindow : Window
     /// </summary>
     MediaForm PrinterControlMediaForm() => MediaForm.DieCutLabel; // ZPL V1 is die-cut only
 
+    /// <summary>The Settings tab's target-printer vocabulary (AppSettings.TargetPrinter) mapped onto the
+    /// same PrinterModel values this dialog's Read/Apply buttons use for the connected printer.</summary>
+    static PrinterModel? ModelFromSetting(string? setting) => setting switch
+    {
+        "CW-C4000Ae" => PrinterModel.CW_C4000,
+        "CW-C6000e"  => PrinterModel.CW_C6000,
+        "CW-C6500e"  => PrinterModel.CW_C6500,
+        "CW-C8000Ae" => PrinterModel.CW_C8000,
+        _ => null
+    };
+
     void Save_Click(object sender, RoutedEventArgs e)
     {
         // There is nothing to write until an export exists.
