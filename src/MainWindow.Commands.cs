@@ -166,7 +166,8 @@ public partial class MainWindow
                 ctx = new MergeContext { Data = DataSource.FromRecords(table), RowIndex = 0, Counter = template.CounterStart, CounterPadding = template.CounterPadding };
             }
             PrintService.Print(template, _vm.Copies, ctx, "Single");
-            if (MergeContext.UsesCounter(template)) template.CounterStart += (long)template.CounterStep * _vm.Copies;
+            var (labels, cuts) = SheetPaginator.Count(template.Media, ctx?.Data, 1, _vm.Copies);
+            if (MergeContext.UsesCounter(template)) template.CounterStart += (long)template.CounterStep * cuts * labels;
         }
         catch (Exception ex)
         {
