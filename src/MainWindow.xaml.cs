@@ -88,10 +88,10 @@ public partial class MainWindow : Window
     void DesignContextChanged(object? sender, EventArgs e) => Redraw();
 
     /// <summary>
-    /// Writes the box being typed in to its binding before a menu item or command acts: a box writes
-    /// when it loses focus, and the menu, a focus scope of its own, leaves it focused.
+    /// Writes the box being typed in to its binding before a menu item, command or close acts: a box
+    /// writes when it loses focus, and the menu, a focus scope of its own, leaves it focused.
     /// </summary>
-    void CommitTypedText(object sender, RoutedEventArgs e) =>
+    void CommitTypedText(object? sender, EventArgs e) =>
         (FocusManager.GetFocusedElement(this) as TextBox)?.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
 
     // ───── Start ─────
@@ -325,6 +325,7 @@ public partial class MainWindow : Window
 
     void Window_Closing(object? sender, CancelEventArgs e)
     {
+        CommitTypedText(sender, e);
         if (!ConfirmDiscard()) { e.Cancel = true; return; }
         _autoSaveTimer.Stop();
         AutoSave.Clear();
