@@ -166,8 +166,7 @@ public partial class MainWindow
                 ctx = new MergeContext { Data = DataSource.FromRecords(table), RowIndex = 0, Counter = template.CounterStart, CounterPadding = template.CounterPadding };
             }
             PrintService.Print(template, _vm.Copies, ctx, "Single");
-            var (labels, cuts) = SheetPaginator.Count(template.Media, ctx?.Data, 1, _vm.Copies);
-            if (MergeContext.UsesCounter(template)) template.CounterStart += (long)template.CounterStep * cuts * labels;
+            if (MergeContext.UsesCounter(template)) template.CounterStart = PrintService.NextCounter(template, ctx?.Data, [0], _vm.Copies);
         }
         catch (Exception ex)
         {

@@ -132,7 +132,7 @@ public static class PrintService
     /// Start 100, step 1, two rows at 3 copies: 6 labels, so the next job starts at 106. Every cut
     /// of a multi-cut piece counts: three rows on two cuts are two pieces and four counts a copy.
     /// </summary>
-    private static long NextCounter(LabelTemplate template, DataSource? data, IReadOnlyList<int> rows, int copies)
+    internal static long NextCounter(LabelTemplate template, DataSource? data, IReadOnlyList<int> rows, int copies)
     {
         var (labels, cuts) = SheetPaginator.Count(template.Media, data, rows.Count, Math.Max(1, copies));
         return template.CounterStart + (long)template.CounterStep * cuts * labels;
