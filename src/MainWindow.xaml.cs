@@ -3,7 +3,7 @@
  * (new, open, recent, save, save as, save as my template, choose template), the title and undo
  * state kept in MainViewModel, the canvas that draws the template at the zoom with its die lines,
  * the media panel, the licence banner, the view settings and the typed value written before a
- * menu item or command acts. The element editing lives in
+ * menu item, command or close acts. The element editing lives in
  * MainWindow.Elements.cs and the data, print, export and tool commands in MainWindow.Commands.cs;
  * both work through the members here: _vm, _undo, Redraw, ScreenPerMm and the canvas elements
  * LabelCanvas, LabelImage and DieOverlay.
