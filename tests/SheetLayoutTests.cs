@@ -1,6 +1,7 @@
 /*
  * Printing on sheets: a grid with margins and gaps between the labels gives the labels per page,
- * each label's place on the page filled row by row, and the reason a grid does not fit the page.
+ * each label's place on the page filled row by row, the reason a grid does not fit the page, and a
+ * copy that keeps every setting.
  */
 using Bratedex.LabelStudio.Models;
 using Xunit;
@@ -29,5 +30,14 @@ public class SheetLayoutTests
         sheet.Rows = 9;
 
         Assert.Equal("The grid is 26 mm too tall for the page.", sheet.FitProblem(60, 30));
+    }
+
+    [Fact]
+    public void Clone_KeepsEverySetting()
+    {
+        var sheet = Grid();
+        sheet.Enabled = sheet.AutoFromMedia = sheet.ShowOutlines = true;
+
+        Assert.Equal(System.Text.Json.JsonSerializer.Serialize(sheet), System.Text.Json.JsonSerializer.Serialize(sheet.Clone()));
     }
 }

@@ -119,7 +119,7 @@ public class SheetLayout : ObservableObject
     /// </summary>
     public SheetLayout Clone() => new()
     {
-        Enabled = Enabled,
+        Enabled = Enabled, AutoFromMedia = AutoFromMedia,
         PageWidthMm = PageWidthMm, PageHeightMm = PageHeightMm,
         Columns = Columns, Rows = Rows,
         MarginLeftMm = MarginLeftMm, MarginTopMm = MarginTopMm,
