@@ -1,7 +1,9 @@
 /*
- * The print history log: Append writes a header and quoted rows that ReadAll brings back, and rows
- * from older builds or that fail to parse are read or skipped as the log's rules say.
+ * The print history log: Append writes a header and quoted rows that ReadAll brings back, in any
+ * culture, and rows from older builds or that fail to parse are read or skipped as the log's rules
+ * say.
  */
+using System.Globalization;
 using Bratedex.LabelStudio.Services;
 using Xunit;
 
@@ -14,8 +16,11 @@ public class PrintHistoryTests
     public void Append_ThenReadAll_BringsBackEachJobWithItsSerial()
     {
         using var kept = new KeptFiles(PrintHistory.FilePath);
-
-        PrintHistory.Append("Box \"A\", large", "OKI 9541", "Print", 12, "SN-0042");
+        var culture = CultureInfo.CurrentCulture;
+        // The Thai culture counts years on the Buddhist calendar; the log keeps Gregorian dates.
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try { PrintHistory.Append("Box \"A\", large", "OKI 9541", "Print", 12, "SN-0042"); }
+        finally { CultureInfo.CurrentCulture = culture; }
 
         Assert.EndsWith("Date,Time,Label,Printer,Job type,Quantity,Printer S/N", File.ReadLines(PrintHistory.FilePath).First());
         Assert.Contains("\"Box \"\"A\"\", large\"", File.ReadAllText(PrintHistory.FilePath));

@@ -49,11 +49,11 @@ public static class PrintHistory
                 using StreamWriter writer = new(FilePath, append: true, Encoding.UTF8);
                 if (isNew)
                     writer.WriteLine("Date,Time,Label,Printer,Job type,Quantity,Printer S/N");
-                // Local time, split into a date column and a time column; ReadAll joins them back
-                // with a space to parse.
+                // Local time, split into a date column and a time column in the invariant culture;
+                // ReadAll joins them back with a space to parse.
                 DateTime now = DateTime.Now;
                 writer.WriteLine(string.Join(",",
-                    now.ToString("yyyy-MM-dd"), now.ToString("HH:mm:ss"),
+                    now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), now.ToString("HH:mm:ss", CultureInfo.InvariantCulture),
                     Csv(label), Csv(printer), Csv(jobType), quantity.ToString(CultureInfo.InvariantCulture),
                     Csv(serial ?? "")));
             }
