@@ -1,7 +1,7 @@
 /*
  * Reading vector outlines from a PDF the test writes: the page size and a rounded rectangle moved by
- * cm and flipped to Y-down millimetres, plain content streams each read once, and the page size
- * guessed or refused when the file has no /MediaBox.
+ * cm and flipped to Y-down millimetres from the page's corner, plain content streams each read once,
+ * and the page size guessed or refused when the file has no /MediaBox.
  */
 using Bratedex.LabelStudio.Services;
 using Xunit;
@@ -37,6 +37,12 @@ public class PdfVectorReaderTests
         Assert.Equal(108 * Mm, path.Points.Max(p => p.X), 9);
         Assert.Equal(18 * Mm, path.Points.Min(p => p.Y), 9);
         Assert.Equal(54 * Mm, path.Points.Max(p => p.Y), 9);
+
+        // The same page and drawing moved 100 pt right and 50 pt up read the same.
+        var moved = Read("/MediaBox[100 50 244 122]", true,
+            ["q 1 0 0 1 136 68 cm\n" + TestPdf.RoundedRect(0, 0, 72, 36, 9) + "Q\n"], out _);
+        Assert.Equal(path.Points.Select(p => (Math.Round(p.X, 6), Math.Round(p.Y, 6))),
+            Assert.Single(moved!.Paths).Points.Select(p => (Math.Round(p.X, 6), Math.Round(p.Y, 6))));
     }
 
     [Fact]

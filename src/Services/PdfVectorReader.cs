@@ -72,7 +72,7 @@ public static class PdfVectorReader
                 if (decoded.Length > 0) streams.Add(decoded);
             }
 
-            double wPt = 0, hPt = 0;
+            double wPt = 0, hPt = 0, leftPt = 0, bottomPt = 0;
             var media = Regex.Match(latin, """
                 /MediaBox\s*\[\s*([-\d.]+)\s+([-\d.]+)\s+([-\d.]+)\s+([-\d.]+)\s*\]
                 """);
@@ -96,6 +96,9 @@ public static class PdfVectorReader
                 // still yields a positive size.
                 wPt = Math.Abs(x1 - x0);
                 hPt = Math.Abs(y1 - y0);
+                // The page's lower-left corner, which need not be the origin.
+                leftPt = Math.Min(x0, x1);
+                bottomPt = Math.Min(y0, y1);
             }
             else if (pageWPt is > 0 && pageHPt is > 0)
             {
@@ -138,7 +141,7 @@ public static class PdfVectorReader
 
             var outPaths = new List<SubPath>();
             foreach (var stream in streams)
-                if (Regex.IsMatch(stream, @"(^|\s)(m|l|c|re)(\s|$)")) ParseContent(stream, outPaths, hPt);
+                if (Regex.IsMatch(stream, @"(^|\s)(m|l|c|re)(\s|$)")) ParseContent(stream, outPaths, bottomPt + hPt);
             // An empty result is still returned as geometry with no paths; the diagnostic only
             // explains why.
             if (outPaths.Count == 0)
@@ -147,7 +150,7 @@ public static class PdfVectorReader
             // Punts en mil·límetres amb l'eix Y cap avall.
             foreach (var sub in outPaths)
                 for (var i = 0; i < sub.Points.Count; i++)
-                    sub.Points[i] = new Point(sub.Points[i].X * PtToMm, sub.Points[i].Y * PtToMm);
+                    sub.Points[i] = new Point((sub.Points[i].X - leftPt) * PtToMm, sub.Points[i].Y * PtToMm);
 
             return new PageGeometry(wPt * PtToMm, hPt * PtToMm, outPaths);
         }
@@ -217,8 +220,8 @@ public static class PdfVectorReader
         var cur = new Point();
         var subStart = new Point();
 
-        // Applies the current matrix, then flips Y so that the origin moves to the top-left corner
-        // of a page pageHPt high.
+        // Applies the current matrix, then flips Y so that it runs down from pageHPt, the page's top
+        // edge.
         Point Tx(double x, double y)
         {
             var p = ctm.Transform(new Point(x, y));
