@@ -3,8 +3,9 @@
  * when that file is missing, empty or unreadable, with user-saved extras from a machine-wide JSON
  * file. Load merges the two and skips saved entries whose four dimensions match a bundled one
  * within 0.05 mm. Append and SaveLocal only ever write the local file, so bundled entries are
- * never rewritten. Reads swallow exceptions and fall back to seeds or an empty list. Writes report
- * failure as a returned message instead of throwing.
+ * never rewritten. Reads swallow exceptions and fall back to seeds or an empty list, except the
+ * read in Append, which reports a file it cannot read. Writes report failure as a returned message
+ * instead of throwing.
  */
 using System.IO;
 using System.Text.Json;
@@ -67,9 +68,10 @@ public static class MediaCatalogue
             if (File.Exists(LocalPath))
             {
                 var local = JsonSerializer.Deserialize<List<MediaDefinition>>(File.ReadAllText(LocalPath), Options);
+                // The filter runs to the end before any entry is added, so local entries are
+                // compared with the shipped ones only, never with each other.
                 if (local != null)
-                    foreach (var m in local)
-                        if (!IsAlreadyShipped(shipped, m)) shipped.Add(m);
+                    shipped.AddRange(local.Where(m => !IsAlreadyShipped(shipped, m)).ToList());
             }
         }
         catch { /* ignore corrupt local catalogue */ }
@@ -78,11 +80,17 @@ public static class MediaCatalogue
 
     /// <summary>
     /// Read-modify-write of the local file only, with no duplicate check. Load hides a shipped
-    /// duplicate later. Returns null on success, otherwise the error text from SaveLocal.
+    /// duplicate later. Returns null on success, otherwise the error text of the read or of
+    /// SaveLocal.
     /// </summary>
     public static string? Append(MediaDefinition entry)
     {
-        var local = LoadLocal();
+        // Read as LoadLocal reads it, except that a file that cannot be read now (locked, no
+        // access) is reported and left as it is, instead of being written over with the new entry.
+        List<MediaDefinition> local;
+        try { local = File.Exists(LocalPath) ? JsonSerializer.Deserialize<List<MediaDefinition>>(File.ReadAllText(LocalPath), Options) ?? [] : []; }
+        catch (JsonException) { local = []; }
+        catch (Exception ex) { return ex.Message; }
         local.Add(entry);
         return SaveLocal(local);
     }
