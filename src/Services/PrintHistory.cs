@@ -80,8 +80,14 @@ public static class PrintHistory
             lock (Gate)
                 lines = File.ReadAllLines(FilePath, Encoding.UTF8);
             // Assumes the first line is the header and skips it without checking.
-            foreach (string line in lines.Skip(1)) // header
+            string pending = "";
+            foreach (string physical in lines.Skip(1)) // header
             {
+                // A quoted field holding a line break runs on to the next physical line: an odd
+                // count of quotes means the row is still open.
+                string line = pending + physical;
+                if (line.Count(c => c == '"') % 2 == 1) { pending = line + "\n"; continue; }
+                pending = "";
                 // Rows with fewer than six fields, or whose date, time or quantity fails to parse,
                 // are silently dropped. A seventh field, when present, becomes the serial.
                 List<string> f = SplitCsv(line);
