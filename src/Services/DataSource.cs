@@ -364,7 +364,7 @@ public class DataSource
     private static string FormatCell(object? value) => value switch
     {
         null          => "",
-        DateTime dt   => dt.TimeOfDay == TimeSpan.Zero ? dt.ToString("yyyy-MM-dd") : dt.ToString("yyyy-MM-dd HH:mm"),
+        DateTime dt   => dt.TimeOfDay == TimeSpan.Zero ? dt.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : dt.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture),
         double d      => Math.Abs(d % 1) < 1e-12 && Math.Abs(d) < 1e15 ? ((long)d).ToString(System.Globalization.CultureInfo.InvariantCulture) : d.ToString(System.Globalization.CultureInfo.InvariantCulture),
         _             => value.ToString() ?? "",
     };
