@@ -35,6 +35,11 @@ public static class BarcodeRenderer
             return null;
         }
 
+        // ZXing's ITF writer takes an even count of digits and adds no check digit, so 13 digits
+        // of ITF-14 get their GS1 check digit here: weights 3 and 1 alternate from the left.
+        if (symbology == BarcodeSymbology.ITF14 && value.Length == 13 && value.All(char.IsAsciiDigit))
+            value += (char)('0' + (10 - value.Select((ch, i) => (ch - '0') * (i % 2 == 0 ? 3 : 1)).Sum() % 10) % 10);
+
         try
         {
             var writer = new BarcodeWriterPixelData
@@ -83,7 +88,8 @@ public static class BarcodeRenderer
     };
 
     /// <summary>
-    /// Unknown symbologies fall back to Code 128; ITF14 uses ZXing's general ITF format.
+    /// Unknown symbologies fall back to Code 128; ITF14 uses ZXing's general ITF format, with its
+    /// check digit added in Render.
     /// </summary>
     static BarcodeFormat Map(BarcodeSymbology s) => s switch
     {

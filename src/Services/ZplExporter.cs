@@ -254,7 +254,8 @@ public static class ZplExporter
             case BarcodeSymbology.ITF14:
             {
                 int module = ModuleFor(boxW, 18 * value.Length + 20);
-                sb.Append($"^BY{module},3,{barH}^FO{x},{y}^B2{rot},{barH},{hr},N,N^FH_^FD{safe}^FS");
+                // The printer adds the Mod 10 check digit to 13 digits, making the 14 of ITF-14.
+                sb.Append($"^BY{module},3,{barH}^FO{x},{y}^B2{rot},{barH},{hr},N,{(value.Length == 13 ? "Y" : "N")}^FH_^FD{safe}^FS");
                 break;
             }
             case BarcodeSymbology.QRCode:
