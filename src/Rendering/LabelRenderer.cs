@@ -53,11 +53,15 @@ public static class LabelRenderer
         // ParseBrush returns null for blank or unparsable colours, so the background falls back to
         // white.
         var bg = ParseBrush(template.Media.BackgroundColour) ?? Brushes.White;
-        // Only Rectangle media gets a square or rounded background; every other shape is painted
-        // as an ellipse inscribed in the media box.
-        if (template.Media.Shape == MediaShape.Rectangle && template.Media.CornerRadiusMm <= 0)
+        // Custom media is painted in its die outline, or as a rectangle when it has none, as
+        // BuildOuterDieGeometry cuts it. Only Rectangle and Custom media get a square or rounded
+        // background; every other shape is painted as an ellipse inscribed in the media box.
+        bool rectLike = template.Media.Shape is MediaShape.Rectangle or MediaShape.Custom;
+        if (template.Media.Shape == MediaShape.Custom && BuildOuterDieGeometry(template.Media) is { } outline)
+            dc.DrawGeometry(bg, null, outline);
+        else if (rectLike && template.Media.CornerRadiusMm <= 0)
             dc.DrawRectangle(bg, null, new Rect(0, 0, wPx, hPx));
-        else if (template.Media.Shape == MediaShape.Rectangle)
+        else if (rectLike)
             dc.DrawRoundedRectangle(bg, null, new Rect(0, 0, wPx, hPx),
                 Units.MmToDiu(template.Media.CornerRadiusMm), Units.MmToDiu(template.Media.CornerRadiusMm));
         else
