@@ -143,9 +143,9 @@ public static class CostEstimator
                 var r = _pixels[i] / 255.0;
                 var g = _pixels[i + 1] / 255.0;
                 var b = _pixels[i + 2] / 255.0;
-                // Example: a brightest channel of 250/255 leaves 0.0196 ink and is not counted;
-                // 249/255 leaves 0.0235 and is.
-                if (1 - Math.Max(b, Math.Max(g, r)) > 0.02)   // inked where any channel exceeds 2% of full
+                // The darkest channel carries the most ink. Example: a darkest channel of 250/255
+                // leaves 0.0196 ink and is not counted; 249/255 leaves 0.0235 and is.
+                if (1 - Math.Min(b, Math.Min(g, r)) > 0.02)   // inked where any plate exceeds 2% of full
                     inked++;
                 total++;
             }
