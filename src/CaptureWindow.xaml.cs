@@ -48,6 +48,10 @@ public partial class CaptureWindow : Window
     WriteableBitmap? _display;
     readonly DispatcherTimer _paint;
     /// <summary>
+    /// Held by StartAsync from its first step to its last, and by the close for good.
+    /// </summary>
+    readonly SemaphoreSlim _switching = new(1, 1);
+    /// <summary>
     /// Lets a tick that was already queued return without touching the preview once the window has
     /// closed.
     /// </summary>
@@ -83,8 +87,11 @@ public partial class CaptureWindow : Window
         // Release the camera as soon as the window has closed, so other apps can grab it.
         Closed += async (_, _) =>
         {
-            // Set before awaiting StopAsync so ticks dispatched meanwhile return early.
+            // Set before awaiting StopAsync so ticks dispatched meanwhile return early. A start
+            // still under way finishes first, so its camera is the one released, and the gate is
+            // kept, so no later start runs.
             _closing = true;
+            await _switching.WaitAsync();
             _paint.Stop();
             await StopAsync();
         };
@@ -96,47 +103,54 @@ public partial class CaptureWindow : Window
     /// </summary>
     async Task StartAsync()
     {
-        // Stop first in case the user just switched cameras.
-        await StopAsync();
-        var cam = CameraCombo.SelectedItem as CameraItem;
-        if (cam == null) return;
-        StatusText.Visibility = Visibility.Visible;
-        StatusText.Text = "Starting camera…";
-        PreviewImage.Source = null; // old pixels under the new camera's frame sizes are a mess
-        // Nulling _display forces PaintLatestFrame to build a new bitmap for the new camera.
-        _display = null;
+        // One start at a time: a camera switch, or the close, waits for the start before it,
+        // so no capture or reader is left running behind a newer one.
+        await _switching.WaitAsync();
         try
         {
-            _capture = new MediaCapture();
-            await _capture.InitializeAsync(new MediaCaptureInitializationSettings
+            // Stop first in case the user just switched cameras.
+            await StopAsync();
+            var cam = CameraCombo.SelectedItem as CameraItem;
+            if (cam == null) return;
+            StatusText.Visibility = Visibility.Visible;
+            StatusText.Text = "Starting camera…";
+            PreviewImage.Source = null; // old pixels under the new camera's frame sizes are a mess
+            // Nulling _display forces PaintLatestFrame to build a new bitmap for the new camera.
+            _display = null;
+            try
             {
-                VideoDeviceId = cam.Id,
-                StreamingCaptureMode = StreamingCaptureMode.Video,
-                MemoryPreference = MediaCaptureMemoryPreference.Cpu
-            });
-            // Prefer the color stream; some cameras (Brio 505) expose a separate infrared
-            // stream alongside — showing that as "the preview" would be wrong.
-            var source = _capture.FrameSources.Values.FirstOrDefault(
-                             s => s.Info.MediaStreamType == MediaStreamType.VideoPreview)
-                      ?? _capture.FrameSources.Values.FirstOrDefault(
-                             s => s.Info.MediaStreamType == MediaStreamType.VideoRecord);
-            // The timer is never started here, but _capture stays initialized, so Capture_Click
-            // falls back to CapturePhotoToStreamAsync.
-            if (source is null)
-            {
-                StatusText.Text = "Live preview not available on this camera — Capture still works.";
-                return;
+                _capture = new MediaCapture();
+                await _capture.InitializeAsync(new MediaCaptureInitializationSettings
+                {
+                    VideoDeviceId = cam.Id,
+                    StreamingCaptureMode = StreamingCaptureMode.Video,
+                    MemoryPreference = MediaCaptureMemoryPreference.Cpu
+                });
+                // Prefer the color stream; some cameras (Brio 505) expose a separate infrared
+                // stream alongside — showing that as "the preview" would be wrong.
+                var source = _capture.FrameSources.Values.FirstOrDefault(
+                                 s => s.Info.MediaStreamType == MediaStreamType.VideoPreview)
+                          ?? _capture.FrameSources.Values.FirstOrDefault(
+                                 s => s.Info.MediaStreamType == MediaStreamType.VideoRecord);
+                // The timer is never started here, but _capture stays initialized, so Capture_Click
+                // falls back to CapturePhotoToStreamAsync.
+                if (source is null)
+                {
+                    StatusText.Text = "Live preview not available on this camera — Capture still works.";
+                    return;
+                }
+                _reader = await _capture.CreateFrameReaderAsync(source, MediaEncodingSubtypes.Bgra8);
+                _reader.FrameArrived += Reader_FrameArrived;
+                await _reader.StartAsync();
+                // Started only after the reader is running, so ticks have frames to paint.
+                _paint.Start();
             }
-            _reader = await _capture.CreateFrameReaderAsync(source, MediaEncodingSubtypes.Bgra8);
-            _reader.FrameArrived += Reader_FrameArrived;
-            await _reader.StartAsync();
-            // Started only after the reader is running, so ticks have frames to paint.
-            _paint.Start();
+            catch (Exception ex)
+            {
+                StatusText.Text = "Camera unavailable — check connection and Windows camera privacy settings for desktop apps. " + ex.Message;
+            }
         }
-        catch (Exception ex)
-        {
-            StatusText.Text = "Camera unavailable — check connection and Windows camera privacy settings for desktop apps. " + ex.Message;
-        }
+        finally { _switching.Release(); }
     }
 
     /// <summary>
