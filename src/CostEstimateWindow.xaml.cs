@@ -167,9 +167,11 @@ public partial class CostEstimateWindow
          LoadChannel(s.InkY, YPrice, YYield, YCons);
          LoadChannel(s.InkK, KPrice, KYield, KCons);
          GcrBox.Text = s.GcrFactor.ToString("0.##", CultureInfo.InvariantCulture);
-         // A saved profile name that is still known shows that row; anything else shows Custom.
+         // A saved profile name that is still known shows that row, with its gamma, since the
+         // muted Profile_Changed does not set it; anything else shows Custom, at gamma 1.
          ProfileCombo.SelectedItem = InkProfiles.All.Any(p => p.Name == s.InkProfile)
             ? s.InkProfile : CustomProfile;
+         _epsonGamma = InkProfiles.All.FirstOrDefault(p => p.Name == s.InkProfile)?.Gamma ?? 1;
       }
       else if (brand == "Afinia")
       {
@@ -283,7 +285,7 @@ public partial class CostEstimateWindow
       OkiGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(130) });
       OkiGrid.RowDefinitions.Add(new RowDefinition());
       AddOkiCell(new TextBlock { Text = "Consumable", FontSize = 11, Foreground = Brushes.Gray }, 0, 0);
-      AddOkiCell(new TextBlock { Text = "Your price (R)", FontSize = 11, Foreground = Brushes.Gray }, 0, 1);
+      AddOkiCell(new TextBlock { Text = $"Your price ({_sym})", FontSize = 11, Foreground = Brushes.Gray }, 0, 1);
       var r = 1;
       foreach (var c in model.Consumables)
       {
@@ -343,7 +345,7 @@ public partial class CostEstimateWindow
    {
       price.Text = ch.PriceRand > 0 ? ch.PriceRand.ToString("0.##", CultureInfo.InvariantCulture) : "";
       yield.Text = ch.YieldMl > 0 ? ch.YieldMl.ToString("0.##", CultureInfo.InvariantCulture) : "";
-      cons.Text = ch.ConsumptionMlPerM2 > 0 ? ch.ConsumptionMlPerM2.ToString("0.##", CultureInfo.InvariantCulture) : "";
+      cons.Text = ch.ConsumptionMlPerM2 > 0 ? ch.ConsumptionMlPerM2.ToString("0.###", CultureInfo.InvariantCulture) : "";
    }
 
    static void SaveChannel(AppSettings.Model.InkChannel ch, TextBox price, TextBox yield, TextBox cons)
@@ -435,9 +437,9 @@ public partial class CostEstimateWindow
       if (!_ready) return;
       // Price edits are excluded because profiles never set prices. An edit to yield, consumption
       // or GCR on the default brand switches the profile to Custom, with _ready held false so
-      // Profile_Changed stays silent.
+      // Profile_Changed stays silent; the gamma goes back to 1 here, as Custom has it.
       if (_brand == "Epson" && !_applyingProfile && sender != CPrice && sender != MPrice && sender != YPrice && sender != KPrice)
-      { _ready = false; ProfileCombo.SelectedItem = CustomProfile; _ready = true; }
+      { _ready = false; ProfileCombo.SelectedItem = CustomProfile; _ready = true; _epsonGamma = 1; }
       Recalculate();
    }
 
