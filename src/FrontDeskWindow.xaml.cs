@@ -426,7 +426,6 @@ public partial class FrontDeskWindow
     /// decode once to thumbnail + bytes; the badge renders exactly that one image.</summary>
     void SetPhoto(byte[] bytes)
     {
-        _photoBytes = bytes;
         var bmp = new BitmapImage();
         using (var ms = new MemoryStream(bytes))
         {
@@ -438,6 +437,8 @@ public partial class FrontDeskWindow
             bmp.EndInit();
         }
         bmp.Freeze();
+        // Kept only once they decode, so bytes that are not an image leave the previous photo.
+        _photoBytes = bytes;
         PhotoPreview.Source = bmp;
         RefreshPreview();
     }
@@ -612,8 +613,10 @@ public partial class FrontDeskWindow
         sb.AppendLine(CsvLine(_fields.Select(f => f.Field)));
         foreach (var row in _sessionRegister) sb.AppendLine(CsvLine(row));
         // Replaces any file at the chosen path with the header and every session row. The session
-        // list is kept, so saving again writes the same rows plus any printed since.
-        File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
+        // list is kept, so saving again writes the same rows plus any printed since, or after a
+        // failed write to another file.
+        try { File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8); }
+        catch (Exception ex) { MessageBox.Show(this, "Could not save the register.\n\n" + ex.Message, "Save register", MessageBoxButton.OK, MessageBoxImage.Error); return; }
         StatusText.Text = $"Register saved — {_sessionRegister.Count} visitor(s).";
     }
 
