@@ -112,15 +112,20 @@ public partial class EyedropperOverlay : Window
     /// <summary>Pixel values from the window's own capture: WPF device-independent coords -> physical px.</summary>
     private Color ScreenAt(Point p)
     {
-        // Truncates DIU to physical pixels and clamps into the capture, so points on or past an
-        // edge read the border pixel; e.g. 100.6 DIU at scale 1.25 gives pixel 125.
-        int x = (int)(p.X * _dpiScale), y = (int)(p.Y * _dpiScale);
+        // Truncates DIU to physical pixels and averages the SampleSpan × SampleSpan block centred
+        // there, clamped into the capture, so points on or past an edge read the border pixels;
+        // e.g. 100.6 DIU at scale 1.25 gives pixel 125.
+        int x = (int)(p.X * _dpiScale) - SampleSpan / 2, y = (int)(p.Y * _dpiScale) - SampleSpan / 2;
         x = Math.Clamp(x, 0, _shot.PixelWidth - 1);
         y = Math.Clamp(y, 0, _shot.PixelHeight - 1);
-        var buffer = new byte[4];
-        _shot.CopyPixels(new System.Windows.Int32Rect(x, y, 1, 1), buffer, 4, 0);
-        // buffer[0]=B, buffer[1]=G, buffer[2]=R, buffer[3]=alpha (ignored).
-        return Color.FromRgb(buffer[2], buffer[1], buffer[0]);
+        int w = Math.Min(SampleSpan, _shot.PixelWidth - x), h = Math.Min(SampleSpan, _shot.PixelHeight - y);
+        var buffer = new byte[w * h * 4];
+        _shot.CopyPixels(new System.Windows.Int32Rect(x, y, w, h), buffer, w * 4, 0);
+        // Each pixel is B, G, R, then alpha (ignored).
+        double b = 0, g = 0, r = 0;
+        for (int i = 0; i < buffer.Length; i += 4) { b += buffer[i]; g += buffer[i + 1]; r += buffer[i + 2]; }
+        int n = w * h;
+        return Color.FromRgb((byte)Math.Round(r / n), (byte)Math.Round(g / n), (byte)Math.Round(b / n));
     }
 
     private void Overlay_MouseMove(object sender, MouseEventArgs e)
