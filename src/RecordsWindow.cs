@@ -149,10 +149,10 @@ public partial class RecordsWindow : Window {
         var col = CurrentDataColumn();
         if (col is null) return;
         var name = Ask("New name — any {Token} using the old name must be updated too:", col.ColumnName);
-        // Returning early when the name is unchanged keeps SafeName from seeing the column's own
-        // name as taken and adding " 2" to it.
+        // Returning early when the name is unchanged, and taking a change of case or spacing as it
+        // is, keeps SafeName from seeing the column's own name as taken and adding " 2" to it.
         if (string.IsNullOrWhiteSpace(name) || name == col.ColumnName) return;
-        col.ColumnName = SafeName(name);     // a ColumnName change needs no rebuild of the data, only of the view
+        col.ColumnName = name.Trim().Equals(col.ColumnName, StringComparison.OrdinalIgnoreCase) ? name.Trim() : SafeName(name);     // a ColumnName change needs no rebuild of the data, only of the view
         Rebuild();
     }
 
