@@ -161,7 +161,8 @@ public partial class TemplateChooserWindow : Window
         view.GroupDescriptions.Add(new PropertyGroupDescription("Category"));
         TemplateList.ItemsSource = view;
 
-        if (items.Count == 0)
+        // The placeholder row is the only item when neither folder holds a template.
+        if (_myTemplatesEmpty && items.Count == 1)
             StatusText.Text = "No templates found — the Templates folder beside the program is empty.";
         else if (_myTemplatesEmpty)
             StatusText.Text = "Your own templates appear under “My templates” — save one with File → Save as my template, or drop a .bratedex into " + _myFolder;
@@ -203,9 +204,10 @@ public partial class TemplateChooserWindow : Window
                 string? link = t.DataFilePath;
                 if (!string.IsNullOrWhiteSpace(link))
                 {
-                    // A relative link is cut to its file name and looked for in the stock
-                    // Templates folder; a failure here only loses the data, not the preview.
-                    string candidate = Path.IsPathRooted(link) ? link : Path.Combine(_folder, Path.GetFileName(link));
+                    // A relative link is cut to its file name and looked for beside the template,
+                    // in the stock or the user's folder; a failure here only loses the data, not
+                    // the preview.
+                    string candidate = Path.IsPathRooted(link) ? link : Path.Combine(Path.GetDirectoryName(Path.Combine(_folder, item.File))!, Path.GetFileName(link));
                     if (File.Exists(candidate)) data = DataSource.Load(candidate, t.DataSheetName);
                 }
             }
