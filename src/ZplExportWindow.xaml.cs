@@ -223,7 +223,7 @@ public partial class ZplExportWindow : Window
         if (ApplySettingsButton != null)
         {
             ApplySettingsButton.IsEnabled = !queue;
-            if (queue) ApplySettingsButton.ToolTip = "Applying stored settings needs the network transport — the Windows spooler is one-way.";
+            ApplySettingsButton.ToolTip = queue ? "Applying stored settings needs the network transport — the Windows spooler is one-way." : null;
         }
         // The queue list is filled once, the first time the queue target is chosen. Because the
         // combo is editable, a typed queue name still works.
@@ -251,8 +251,9 @@ public partial class ZplExportWindow : Window
             {
                 // The payload is encoded as UTF-8 bytes before it is handed to the queue.
                 RawPrinterQueue.Send(queueName, Encoding.UTF8.GetBytes(_payload), "QuateTo ZPL");
-                SummaryText.Text = $"Sent {_result.LabelCount} label{(_result.LabelCount == 1 ? "" : "s")} to print queue \"{queueName}\".";
+                // The counter moves first, since its regeneration rewrites the summary.
                 AdvanceCounterIfUsed();
+                SummaryText.Text = $"Sent {_result.LabelCount} label{(_result.LabelCount == 1 ? "" : "s")} to print queue \"{queueName}\".";
             }
             catch (Exception ex)
             {
@@ -278,9 +279,10 @@ public partial class ZplExportWindow : Window
         try
         {
             RawPrinterClient.Send(host, port, _payload, 5000);
-            SummaryText.Text = $"Sent {_result.LabelCount} label{(_result.LabelCount == 1 ? "" : "s")} to {host}:{port}.";
-            // The counter moves on only after Send returns without throwing.
+            // The counter moves on only after Send returns without throwing, and before the
+            // summary is written, since its regeneration rewrites the summary.
             AdvanceCounterIfUsed();
+            SummaryText.Text = $"Sent {_result.LabelCount} label{(_result.LabelCount == 1 ? "" : "s")} to {host}:{port}.";
         }
         catch (Exception ex)
         {
