@@ -66,14 +66,18 @@ public class PrinterSettingsClient(string host, int port = 9100, int timeoutMs =
     private TcpClient Connect()
     {
         var client = new TcpClient();
-        // The connect attempt is awaited for at most timeoutMs; on timeout the half-open client is
-        // disposed before throwing.
-        if (!client.ConnectAsync(host, port).Wait(timeoutMs))
+        // The connect attempt is awaited for at most timeoutMs; on timeout, or when the connect
+        // fails, the half-open client is disposed before throwing.
+        try
         {
-            client.Dispose();
-            // Integer division gives whole seconds in the message, so 1500 ms reads as 1s.
-            throw new TimeoutException($"Could not reach {host}:{port} within {timeoutMs / 1000}s.");
+            if (!client.ConnectAsync(host, port).Wait(timeoutMs))
+            {
+                client.Dispose();
+                // Integer division gives whole seconds in the message, so 1500 ms reads as 1s.
+                throw new TimeoutException($"Could not reach {host}:{port} within {timeoutMs / 1000}s.");
+            }
         }
+        catch { client.Dispose(); throw; }
         client.SendTimeout = timeoutMs;
         client.ReceiveTimeout = timeoutMs;
         return client;
