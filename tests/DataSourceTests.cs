@@ -92,7 +92,8 @@ public class DataSourceTests
         var path = TempFile(".xlsx");
         WriteWorkbook(path,
             ("Stock", [["Sku", "Qty"], ["A1", 42.0]]),
-            ("Prices", [["Sku", "Price"], ["A1", 3.5], ["", ""], ["B2", 10.0]]));
+            // A formula's result is stored to the last bit: 12.5 × 1.15 is 14.374999999999998.
+            ("Prices", [["Sku", "Price"], ["A1", 3.5], ["", ""], ["B2", 10.0], ["C3", 12.5 * 1.15]]));
         try
         {
             Assert.Equal(["Stock", "Prices"], DataSource.GetSheetNames(path));
@@ -104,7 +105,7 @@ public class DataSourceTests
             var prices = DataSource.Load(path, "prices");
             Assert.Equal("Prices", prices.SheetName);
             Assert.Equal(["Sku", "Price"], prices.Columns);
-            Assert.Equal([["A1", "3.5"], ["B2", "10"]], prices.Rows);
+            Assert.Equal([["A1", "3.5"], ["B2", "10"], ["C3", "14.375"]], prices.Rows);
 
             var ex = Assert.Throws<InvalidDataException>(() => DataSource.Load(path, "Missing"));
             Assert.Contains("'Missing'", ex.Message);

@@ -359,13 +359,14 @@ public class DataSource
 
     /// <summary>
     /// Midnight dates print as date only; whole doubles below 1e15 print without decimals, so 42.0
-    /// becomes "42" and 3.5 stays "3.5", both in invariant culture.
+    /// becomes "42" and 3.5 stays "3.5", both in invariant culture. Other doubles keep the 15
+    /// significant digits a spreadsheet shows, so a formula's 14.374999999999998 prints 14.375.
     /// </summary>
     private static string FormatCell(object? value) => value switch
     {
         null          => "",
         DateTime dt   => dt.TimeOfDay == TimeSpan.Zero ? dt.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : dt.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture),
-        double d      => Math.Abs(d % 1) < 1e-12 && Math.Abs(d) < 1e15 ? ((long)d).ToString(System.Globalization.CultureInfo.InvariantCulture) : d.ToString(System.Globalization.CultureInfo.InvariantCulture),
+        double d      => Math.Abs(d % 1) < 1e-12 && Math.Abs(d) < 1e15 ? ((long)d).ToString(System.Globalization.CultureInfo.InvariantCulture) : d.ToString("G15", System.Globalization.CultureInfo.InvariantCulture),
         _             => value.ToString() ?? "",
     };
 }
