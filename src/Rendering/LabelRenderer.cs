@@ -87,11 +87,11 @@ public static class LabelRenderer
             // data-driven ShowWhen rule.
             if (el.Hidden) continue;
             if (layerFilter.HasValue && el.Layer != layerFilter.Value) continue;
-            // IsVisibleFor receives only the explicit ctx, so a null ctx always passes this check,
-            // whatever the DesignContext holds.
-            if (!IsVisibleFor(el, ctx)) continue;
             // Multi-cut media: resolve against the cut that contains the element.
             var elCtx = ctx?.ForCut(CutIndexOf(template.Media, el));
+            // IsVisibleFor receives only the explicit context of the element's cut, null when ctx
+            // is null, so a null ctx always passes this check, whatever the DesignContext holds.
+            if (!IsVisibleFor(el, elCtx)) continue;
             // Positions are stored in mm; the translate makes the element's top-left corner the
             // origin that DrawElement and the painters draw from.
             dc.PushTransform(new TranslateTransform(Units.MmToDiu(el.XMm), Units.MmToDiu(el.YMm)));
