@@ -51,7 +51,9 @@ public partial class RecordsWindow : Window {
         Grid.ItemsSource = _table.DefaultView;
         Rebuild();
         _table.RowChanged += (_, _) => UpdateStatus();
-        _table.RowDeleted += (_, _) => UpdateStatus();
+        // A row deleted in the grid itself (the Delete key) is let go at once, as DeleteRows_Click
+        // does, so no row stays behind in the Deleted state, where reading it throws.
+        _table.RowDeleted += (_, _) => { _table.AcceptChanges(); UpdateStatus(); };
     }
 
     // A DataTable rather than the record table itself: the grid needs column names it can bind
