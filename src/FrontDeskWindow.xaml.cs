@@ -211,10 +211,10 @@ public partial class FrontDeskWindow
         if (_data is null || (SearchResults.SelectedItem as SearchHit) is not { } hit) return;
         foreach (var (field, box) in _fields)
         {
-            // Columns are matched to field names case-insensitively. A field with no matching
-            // column, or a row too short to reach it, leaves that box unchanged rather than
-            // blanking it.
-            int i = Array.FindIndex(_data.Columns, c => string.Equals(c, field, StringComparison.OrdinalIgnoreCase));
+            // Columns are matched to field names trimmed and case-insensitively. A field with no
+            // matching column, or a row too short to reach it, leaves that box unchanged rather
+            // than blanking it.
+            int i = Array.FindIndex(_data.Columns, c => string.Equals(c?.Trim(), field, StringComparison.OrdinalIgnoreCase));
             if (i >= 0 && i < hit.Row.Length) box.Text = hit.Row[i] ?? "";
         }
         SearchStatus.Text = "Fields filled — check, add the photo if needed, and Print.";
@@ -275,8 +275,9 @@ public partial class FrontDeskWindow
         if (_data is { } d)
         {
             // Example: wanted Name, Company, Ticket with CSV columns Email, Company, Name gives
-            // Company, Name, Ticket. Matched names take the CSV header's spelling.
-            var ordered = d.Columns.Where(c => wanted.Contains(c, StringComparer.OrdinalIgnoreCase)).ToList();
+            // Company, Name, Ticket. Matched names take the CSV header's spelling, trimmed as
+            // DataSource trims it.
+            var ordered = d.Columns.Select(c => c.Trim()).Where(c => wanted.Contains(c, StringComparer.OrdinalIgnoreCase)).ToList();
             ordered.AddRange(wanted.Where(w => !ordered.Contains(w, StringComparer.OrdinalIgnoreCase)));
             wanted = ordered;
         }
@@ -548,7 +549,7 @@ public partial class FrontDeskWindow
             // Fields absent from the CSV header are not written to the file, and CSV columns with
             // no field get an empty cell. Field names are unique case-insensitively, so building
             // the dictionary cannot hit a duplicate key.
-            var line = CsvLine(_data.Columns.Select(c => byName.TryGetValue(c, out var v) ? v : ""));
+            var line = CsvLine(_data.Columns.Select(c => byName.TryGetValue(c.Trim(), out var v) ? v : ""));
             var csvRow = line + "\r\n";
 
             // The shared retry loop rides out a transient lock (backup/antivirus).
@@ -580,7 +581,11 @@ public partial class FrontDeskWindow
             {
                 // Append mode writes at the end of the file, so existing rows are never
                 // overwritten; FileShare.Read lets other readers keep the file open meanwhile.
+                // A last line without its line break gets one first, so the new row starts a line
+                // of its own.
+                var lineBreak = File.ReadAllBytes(path) is [.., var last] && last != (byte)'\n' ? "\r\n"u8.ToArray() : [];
                 using var fs = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.Read);
+                fs.Write(lineBreak);
                 fs.Write(bytes, 0, bytes.Length);
                 fs.Flush();
                 return;
