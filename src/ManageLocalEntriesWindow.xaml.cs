@@ -14,8 +14,8 @@ using Bratedex.LabelStudio.Services;
 namespace Bratedex.LabelStudio;
 
 /// <summary>
-/// Simple area to correct the catalogue without re-importing everything (feature
-/// 1.66): lists every entry — shipped ones (marked, since those come from the
+/// Simple area to correct the catalogue without re-importing everything:
+/// lists every entry — shipped ones (marked, since those come from the
 /// master die sheet at the next release) and editable local ones — lets a single
 /// LOCAL entry be deleted or renamed. Same file-level edits Import-adjust already
 /// does, just without re-reading the Excel master.

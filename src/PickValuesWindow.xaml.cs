@@ -11,7 +11,7 @@ namespace Bratedex.LabelStudio;
 
 /// <summary>
 /// Tick which data values a repeated element shows on, instead of typing them
-/// as a comma-separated list (feature 1.65). Values stored on the element but
+/// as a comma-separated list. Values stored on the element but
 /// absent from the data are NOT dropped — typed-by-hand groups survive a
 /// refresh from a field that doesn't hold them.
 /// </summary>

@@ -36,8 +36,8 @@ public partial class PreviewWindow : Window
 
     private void RenderPreview()
     {
-        // A sheet page previews as the whole sheet with every position filled
-        // (feature 1.60) — exactly what Print prints.
+        // A sheet page previews as the whole sheet with every position filled —
+        // exactly what Print prints.
         if (_template.Sheet.Enabled)
         {
             RenderSheetPreview();
@@ -70,7 +70,7 @@ public partial class PreviewWindow : Window
     private void RenderSheetPreview()
     {
         var sheet = _template.Sheet;
-        // Copies-aware (feature 1.38): the page fills exactly like Copies on a
+        // Copies-aware: the page fills exactly like Copies on a
         // stock template; header/footer chips carry the real page numbers.
         var page = new SheetPaginator(_template, null, new[] { 0 }, Math.Max(1, _copies),
                 _template.CounterStart, _template.CounterStep, null).GetPage(0);

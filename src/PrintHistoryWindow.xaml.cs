@@ -14,7 +14,7 @@ using Bratedex.LabelStudio.Services;
 namespace Bratedex.LabelStudio;
 
 /// <summary>
-/// Read-only view of the persistent print history (feature 1.51): every job
+/// Read-only view of the persistent print history: every job
 /// grouped by day, filterable, with daily + filtered totals.
 /// </summary>
 public partial class PrintHistoryWindow : Window
@@ -65,7 +65,7 @@ public partial class PrintHistoryWindow : Window
             : $"Total: {total:N0} label{(total == 1 ? "" : "s")} across {list.Count:N0} job{(list.Count == 1 ? "" : "s")}.";
     }
 
-    //  Escape hatch to the underlying log file (feature 1.51).
+    //  Escape hatch to the underlying log file.
     private void OpenFile_Click(object sender, RoutedEventArgs e)
     {
         try
@@ -90,7 +90,7 @@ public partial class PrintHistoryWindow : Window
 
 /// <summary>
 /// Group headers are collection views, not items — Count/DataContext bindings
-/// don't resolve (feature 1.51), so the daily totals are computed here instead.
+/// don't resolve, so the daily totals are computed here instead.
 /// </summary>
 public sealed class DayTotalConverter : System.Windows.Data.IValueConverter
 {

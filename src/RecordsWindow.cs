@@ -20,7 +20,7 @@ using Bratedex.LabelStudio.Services;
 
 namespace Bratedex.LabelStudio;
 
-/// The user's records as a spreadsheet — the data behind one design (§18.7).
+/// The user's records as a spreadsheet — the data behind one design.
 ///
 /// Why DataGrid and not a bare Excel control: because the whole app deliberately drops
 /// Microsoft Office — there is no Excel anywhere to host, and nothing to license.  A DataGrid

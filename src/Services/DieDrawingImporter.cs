@@ -447,7 +447,7 @@ public static class DieDrawingImporter
     static Models.CutoutMm MakeCut(Loop c, Rect outer, double scale)
     {
         // Rounds to 0.05: 12.34 becomes 12.35 after 246.8 rounds to 247 and is divided by 20.
-        double S(double v) => Math.Round(v * scale * 20) / 20;   // #7: 0.05 mm grid
+        double S(double v) => Math.Round(v * scale * 20) / 20;   // 0.05 mm grid
         double wmm = S(c.Box.Width), hmm = S(c.Box.Height);
         // A curved cut whose sides agree within the tolerance gets a radius of half its width (a
         // circle or stadium). Any other curved cut gets half its shorter side, and a straight one
@@ -478,7 +478,7 @@ public static class DieDrawingImporter
         // 50 over a width of 100 gives 0.5; a non-positive anchor or width leaves the scale at 1.
         double scWidth = r.HasInner ? r.InnerBox.Width : r.Outer.Box.Width;
         double sc = anchorInnerWidthMm > 0 && scWidth > 0 ? anchorInnerWidthMm / scWidth : 1.0;
-        double S(double v) => Math.Round(v * sc * 20) / 20;   // #7: 0.05 mm grid
+        double S(double v) => Math.Round(v * sc * 20) / 20;   // 0.05 mm grid
         scale = sc;
         var m = new Models.MediaDefinition
         {

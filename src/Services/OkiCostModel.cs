@@ -10,9 +10,9 @@
 namespace Bratedex.LabelStudio.Services;
 
 /// <summary>
-/// Pure cost math for OKI engine labels (P2): per-model consumable catalog (per-unit prices, differing
+/// Pure cost math for OKI engine labels: per-model consumable catalog (per-unit prices, differing
 /// per-model yields) and label-geometry → page-fraction + toner-coverage → cost-per-label. No UI; the
-/// settings editor (P3) lets the user pick a model and fill in the per-unit prices.
+/// cost estimate window lets the user pick a model and fill in the per-unit prices.
 /// </summary>
 public static class OkiCostModel
 {
