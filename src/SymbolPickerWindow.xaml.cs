@@ -46,7 +46,7 @@ public partial class SymbolPickerWindow : Window
     {
         var category = CategoryCombo.SelectedItem as string ?? SymbolLibrary.Categories[0];
         // GHS pictograms are coloured shapes — a single colour would ruin them.
-        bool colourable = category != "GHS hazard pictograms";
+        bool colourable = category != SymbolLibrary.GhsCategory;
 
         ColourRow.Visibility = colourable ? Visibility.Visible : Visibility.Collapsed;
         // A null tint keeps the pictogram's own colours; leaving that category resets the tint to

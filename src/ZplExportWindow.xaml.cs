@@ -267,7 +267,7 @@ public partial class ZplExportWindow : Window
         string host = HostBox.Text.Trim();
         if (host.Length == 0) { MessageBox.Show(this, "Enter the printer or Label Agent IP address / hostname.", "Export ZPL", MessageBoxButton.OK, MessageBoxImage.Information); return; }
         // An unparsable port falls back to 9100, the same value the Port box starts with.
-        int port = int.TryParse(PortBox.Text, out var p) ? p : 9100;
+        int port = int.TryParse(PortBox.Text, out var p) ? p : RawPrinterClient.DefaultPort;
 
         // Consumables, as-found — check before a large iterative send only, not every run: that would
         // make routine previews unusably noisy, whereas an empty cartridge is a cost paid on a big run,
@@ -294,7 +294,7 @@ public partial class ZplExportWindow : Window
     {
         string host = HostBox.Text.Trim();
         if (host.Length == 0) { MessageBox.Show(this, "Enter the printer or Label Agent IP address / hostname first.", "Read printer settings", MessageBoxButton.OK, MessageBoxImage.Information); return; }
-        int port = int.TryParse(PortBox.Text, out var p) ? p : 9100;
+        int port = int.TryParse(PortBox.Text, out var p) ? p : RawPrinterClient.DefaultPort;
 
         try
         {
@@ -462,7 +462,7 @@ public partial class ZplExportWindow : Window
     {
         string host = HostBox.Text.Trim();
         if (host.Length == 0) { MessageBox.Show(this, "Enter the printer's IP address / hostname first.", "Apply media settings", MessageBoxButton.OK, MessageBoxImage.Information); return; }
-        int port = int.TryParse(PortBox.Text, out var p) ? p : 9100;
+        int port = int.TryParse(PortBox.Text, out var p) ? p : RawPrinterClient.DefaultPort;
 
         // The media form always comes from the template. Only the detection method is left to the
         // operator.

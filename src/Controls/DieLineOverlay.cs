@@ -165,7 +165,7 @@ public partial class DieLineOverlay : FrameworkElement
             {
                 var g = Geometry.Parse(media.InnerPathData).Clone();
                 // The path is authored in millimetres.
-                g.Transform = new ScaleTransform(3.7795275590551185, 3.7795275590551185);
+                g.Transform = new ScaleTransform(Units.MmToDiu(1), Units.MmToDiu(1));
                 g.Freeze();
                 return g;
             }

@@ -174,7 +174,7 @@ public static class CliRunner
                 // Splits on the first colon only: host:9101 gives port 9101, and a bare host or a
                 // non-numeric port falls back to 9100.
                 var split = target.Split(':', 2);
-                int port = split.Length == 2 && int.TryParse(split[1], out var p) ? p : 9100;
+                int port = split.Length == 2 && int.TryParse(split[1], out var p) ? p : RawPrinterClient.DefaultPort;
                 RawPrinterClient.Send(split[0], port, result.Zpl, 5000);
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "Sent {0} label(s) of ZPL to {1}:{2}.", result.LabelCount, split[0], port));
             }
