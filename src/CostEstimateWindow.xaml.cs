@@ -414,9 +414,9 @@ public partial class CostEstimateWindow
       var inked = _sampler.InkedFraction();
       // This floor also keeps the division below away from a near-zero inked fraction.
       if (inked < 0.01) return "";
-      var mj = (cov.C + cov.M + cov.Y + cov.K) / inked;
-      var band = mj < 0.7 ? "light vector/pastel territory" : mj < 1.6 ? "standard product branding" : "rich/dark photographic";
-      return $"\n   Inked area {inked:P0} · channel layering Cm ≈ {mj:0.00} — {band}" +
+      var layering = (cov.C + cov.M + cov.Y + cov.K) / inked;
+      var band = layering < 0.7 ? "light vector/pastel territory" : layering < 1.6 ? "standard product branding" : "rich/dark photographic";
+      return $"\n   Inked area {inked:P0} · channel layering Cm ≈ {layering:0.00} — {band}" +
              " (Afinia's scale: 0.45 light · 1.00 standard · 2.20 dark). Measured, not assumed.";
    }
 

@@ -70,7 +70,7 @@ namespace Bratedex.LabelStudio
                 // The bytes are kept so rendering can reuse them; an empty array after a failure
                 // makes the render step read the file again.
                 var info = await PdfImageImporter.ReadPageInfoAsync(pdfBytes, 0);
-                pageWPt = info.Item2; pageHPt = info.Item3;
+                pageWPt = info.Width; pageHPt = info.Height;
             }
             catch { pdfBytes = Array.Empty<byte>(); }
 
@@ -123,11 +123,11 @@ namespace Bratedex.LabelStudio
                 // 150 pixels per inch divided by 25.4 mm per inch gives about 5.906 px/mm, so a
                 // 210 mm wide page renders about 1240 px wide.
                 const double pxPerMm = 150.0 / 25.4;
-                var rgba = await PdfImageImporter.RenderPageAtSizeAsync(bytes, 0,
+                var png = await PdfImageImporter.RenderPageAtSizeAsync(bytes, 0,
                     (uint)Math.Round(geometry.PageWMm * pxPerMm),
                     (uint)Math.Round(geometry.PageHMm * pxPerMm));
                 var bmp = new System.Windows.Media.Imaging.BitmapImage();
-                using (var ms = new MemoryStream(rgba))
+                using (var ms = new MemoryStream(png))
                 {
                     bmp.BeginInit();
                     // OnLoad decodes during EndInit, which lets the MemoryStream be disposed at
@@ -351,11 +351,11 @@ namespace Bratedex.LabelStudio
                 for (int across = 0; across < Math.Max(1, _report.UpsAcross); across++)
                 {
                     if (across == 0 && down == 0) continue;   // the origin instance drawn above
-                    var origin = new Rect(
+                    var repeat = new Rect(
                         _report.Outer.Box.X + across * _report.PitchXMm,
                         _report.Outer.Box.Y + down * _report.PitchYMm,
                         _report.Outer.Box.Width, _report.Outer.Box.Height);
-                    Rect(origin, new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(110, 147, 196)),
+                    Rect(repeat, new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(110, 147, 196)),
                         1.6, _report.OuterRadiusMm, new DoubleCollection { 4, 3 });
                 }
 

@@ -133,8 +133,8 @@ public partial class PrintRunWindow : Window
     private void RefreshTotals()
     {
         // Rows with an invalid quantity add 0 here, so the total counts valid entries only.
-        var sheets = _rows.Sum(r => r.Qty);
-        TotalText.Text = _rows.Count == 0 ? "" : $"{_rows.Count} label{(_rows.Count == 1 ? "" : "s")} · {sheets:N0} to print";
+        var labels = _rows.Sum(r => r.Qty);
+        TotalText.Text = _rows.Count == 0 ? "" : $"{_rows.Count} label{(_rows.Count == 1 ? "" : "s")} · {labels:N0} to print";
         // One row with quantity 0 is enough to disable Print, so PrintRun never receives an item
         // with a quantity below 1.
         PrintButton.IsEnabled = _rows.Count > 0 && _rows.All(r => r.Qty >= 1);

@@ -368,19 +368,19 @@ public partial class RecordsWindow : Window {
     void Ok_Click(object sender, RoutedEventArgs e) {
         // Commits the cell still being edited, so the last thing typed is included in the records.
         Grid.CommitEdit(DataGridEditingUnit.Row, true);
-        var out_ = new RecordTable();
+        var records = new RecordTable();
         foreach (DataColumn c in _table.Columns)
-            if (c.Ordinal > 0) out_.Columns.Add(c.ColumnName);
+            if (c.Ordinal > 0) records.Columns.Add(c.ColumnName);
         foreach (DataRow r in _table.Rows) {
             if (r.RowState == DataRowState.Deleted) continue;    // AcceptChanges at delete time normally; this is the backstop
             // Only a true bool ticks the record. DBNull or any other value gives Selected = false.
             var row = new RecordRow { Selected = r[0] is bool b && b };
             for (int i = 1; i < _table.Columns.Count; i++) row.Values.Add(r[i]?.ToString() ?? "");
-            out_.Rows.Add(row);
+            records.Rows.Add(row);
         }
         // A new RecordTable replaces the old one rather than updating it, so a window closed
         // without OK never changes the template.
-        _template.Records = out_;
+        _template.Records = records;
         DialogResult = true;
     }
 }

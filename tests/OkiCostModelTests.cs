@@ -29,7 +29,7 @@ public class OkiCostModelTests
         // 0.2 × 15 cm² / (42,000 × 31.185) × 100
         Assert.Equal(3.0 / 1_309_770 * 100, cost["09006219"], 12);
         Assert.Equal(0, cost["09006220"]);
-        // 6 across × 30 along / 5 = 36 pages per unit: 200 / (70,000 × 36)
+        // 6 across × 30 along / 5 = 36 labels per page: 200 / (70,000 × 36)
         Assert.Equal(200.0 / 2_520_000, cost["09006224"], 12);
         Assert.Equal(80.0 / 40_000, cost["09006230"], 12);
         Assert.Equal(9, cost.Values.Count(c => c == -1));
@@ -45,7 +45,7 @@ public class OkiCostModelTests
         // A user's yield of 21,000 doubles the toner cost; 50.5 × 30 mm counts as 16 cm².
         Assert.Equal(2 * 3.0 / 1_309_770 * 100, Cost(50, 30, "09006219", 21_000), 12);
         Assert.Equal(0.2 * 16 / (42_000 * 31.185) * 100, Cost(50.5, 30, "09006219", -1), 12);
-        // A 400 mm label still fits one per row: 1 × 30 / 5 = 6 pages per unit.
+        // A 400 mm label still fits one per row: 1 × 30 / 5 = 6 labels per page.
         Assert.Equal(200.0 / (70_000 * 6), Cost(400, 30, "09006224", 0), 12);
     }
 }

@@ -525,10 +525,10 @@ public static class LabelRenderer
         else if (i.Fit == ImageFit.Fill)
         {
             // Cover the box, crop the overflow.
-            double find = Math.Max(w / pw, h / ph2) * (i.ZoomPct / 100.0);
-            // At ZoomPct 100, `find` is the smallest scale that covers the box; a higher zoom
+            double scale = Math.Max(w / pw, h / ph2) * (i.ZoomPct / 100.0);
+            // At ZoomPct 100, `scale` is the smallest scale that covers the box; a higher zoom
             // enlarges the image beyond that.
-            double fw = pw * find, fh = ph2 * find;
+            double fw = pw * scale, fh = ph2 * scale;
             // Pan moves the image within half its overflow on each axis. Example: a box 100×50 and
             // a 200×200 source give fw=fh=100 and extraY=25; PanYPct 100 puts the top at −25+25=0,
             // showing the top edge, and −100 puts it at −50, showing the bottom.
@@ -619,10 +619,10 @@ public static class LabelRenderer
         {
             // These are the same scale and centring as DrawImage's Fill and letterbox branches,
             // applied to the crop window's size.
-            double find = i.Fit == ImageFit.Fill
+            double scale = i.Fit == ImageFit.Fill
                 ? Math.Max(elementW / cw, elementH / ch) * (i.ZoomPct / 100.0)
                 : Math.Min(elementW / cw, elementH / ch);
-            double fw = cw * find, fh = ch * find;
+            double fw = cw * scale, fh = ch * scale;
             double left = (elementW - fw) / 2, top = (elementH - fh) / 2;
             if (i.Fit == ImageFit.Fill)
             {

@@ -89,10 +89,10 @@ public static class CliRunner
             var printTemplatePath = GetValue(args, "--print");
             if (printTemplatePath is not null)
                 RunPrint(args, printTemplatePath);
-            else if (GetValue(args, "--export-zpl") is { } zplOutput)
-                RunZpl(args, zplOutput, send: false);
-            else if (GetValue(args, "--send-zpl") is { } zplTarget)
-                RunZpl(args, zplTarget, send: true);
+            else if (GetValue(args, "--export-zpl") is { } exportTemplatePath)
+                RunZpl(args, exportTemplatePath, send: false);
+            else if (GetValue(args, "--send-zpl") is { } sendTemplatePath)
+                RunZpl(args, sendTemplatePath, send: true);
             else if (GetValue(args, "--watch") is { } watchFolder)
                 RunWatch(args, watchFolder);
         }

@@ -98,14 +98,14 @@ public static class CostEstimator
             long count = 0;
             for (var i = 0; i < _pixels.Length; i += 4)
             {
-                // With Pbgra32 byte order, r holds the blue byte and b the red byte, so cC below
+                // With Pbgra32 byte order, blue is the first byte and red the third, so cC below
                 // is 1 minus red and cY is 1 minus blue.
-                var r = _pixels[i] / 255.0;
-                var gg = _pixels[i + 1] / 255.0;
-                var b = _pixels[i + 2] / 255.0;
-                var cC = 1 - b;         // C ink printed by this pixel (0..1)
-                var cM = 1 - gg;
-                var cY = 1 - r;
+                var b = _pixels[i] / 255.0;
+                var g = _pixels[i + 1] / 255.0;
+                var r = _pixels[i + 2] / 255.0;
+                var cC = 1 - r;         // C ink printed by this pixel (0..1)
+                var cM = 1 - g;
+                var cY = 1 - b;
                 // Example: inks C 0.6, M 0.4, Y 0.5 with gcr 0.5 give k 0.2 and shades 0.4, 0.2,
                 // 0.3, without rescaling.
                 var k = Math.Min(cC, Math.Min(cM, cY)) * gcr;
@@ -140,12 +140,12 @@ public static class CostEstimator
             long inked = 0, total = 0;
             for (var i = 0; i < _pixels.Length; i += 4)
             {
-                var r = _pixels[i] / 255.0;
+                var b = _pixels[i] / 255.0;
                 var g = _pixels[i + 1] / 255.0;
-                var b = _pixels[i + 2] / 255.0;
+                var r = _pixels[i + 2] / 255.0;
                 // The darkest channel carries the most ink. Example: a darkest channel of 250/255
                 // leaves 0.0196 ink and is not counted; 249/255 leaves 0.0235 and is.
-                if (1 - Math.Min(b, Math.Min(g, r)) > 0.02)   // inked where any plate exceeds 2% of full
+                if (1 - Math.Min(r, Math.Min(g, b)) > 0.02)   // inked where any plate exceeds 2% of full
                     inked++;
                 total++;
             }
@@ -153,7 +153,7 @@ public static class CostEstimator
             return total == 0 ? 0 : (double)inked / total;
         }
 
-        /// <summary>Tone-corrected split: K takes <paramref name="gcr" /> × the darkest channel's ink, the shades
+        /// <summary>Tone-corrected split: K takes <paramref name="gcr" /> × the smallest channel ink, the shades
         /// are rescaled over the remainder, and the profile's tone map (<paramref name="gamma" />) is applied to
         /// every plate. With gamma 1 this is <see cref="Split" />.</summary>
         public Coverage SplitEpson(double gcr, double gamma)
@@ -166,20 +166,20 @@ public static class CostEstimator
             long count = 0;
             for (var i = 0; i < _pixels.Length; i += 4)
             {
-                var r = _pixels[i] / 255.0;
+                var b = _pixels[i] / 255.0;
                 var g = _pixels[i + 1] / 255.0;
-                var b = _pixels[i + 2] / 255.0;
+                var r = _pixels[i + 2] / 255.0;
                 // kd is gcr times the smallest of the three inks, since the brightest channel
                 // marks the least ink.
-                var kd = gcr * (1 - Math.Max(b, Math.Max(g, r)));
+                var kd = gcr * (1 - Math.Max(r, Math.Max(g, b)));
                 var scale = 1 - kd;
                 // scale reaches 0 only for a full-black pixel at gcr 1; that pixel then adds K
                 // only.
                 if (scale > 0)
                 {
-                    sumC += Math.Pow(Math.Clamp((1 - b - kd) / scale, 0, 1), gamma);
+                    sumC += Math.Pow(Math.Clamp((1 - r - kd) / scale, 0, 1), gamma);
                     sumM += Math.Pow(Math.Clamp((1 - g - kd) / scale, 0, 1), gamma);
-                    sumY += Math.Pow(Math.Clamp((1 - r - kd) / scale, 0, 1), gamma);
+                    sumY += Math.Pow(Math.Clamp((1 - b - kd) / scale, 0, 1), gamma);
                 }
 
                 sumK += Math.Pow(kd, gamma);
@@ -190,7 +190,7 @@ public static class CostEstimator
             return count == 0 ? new Coverage(0, 0, 0, 0) : new Coverage(sumC / count, sumM / count, sumY / count, sumK / count);
         }
 
-        /// <summary>Split without tone map: the K plate is <paramref name="gcr" /> × the darkest channel's ink,
+        /// <summary>Split without tone map: the K plate is <paramref name="gcr" /> × the smallest channel ink,
         /// and C/M/Y carry only the shade remainder, rescaled over what K leaves.</summary>
         public Coverage Split(double gcr)
         {
@@ -199,20 +199,20 @@ public static class CostEstimator
             long count = 0;
             for (var i = 0; i < _pixels.Length; i += 4)
             {
-                var r = _pixels[i] / 255.0;
+                var b = _pixels[i] / 255.0;
                 var g = _pixels[i + 1] / 255.0;
-                var b = _pixels[i + 2] / 255.0;
+                var r = _pixels[i + 2] / 255.0;
                 // Example: inks C 0.6, M 0.4, Y 0.5 with gcr 0.5 give replaced 0.2 and scale 0.8,
                 // so C 0.5, M 0.25, Y 0.375 and K 0.2.
-                var replaced = gcr * (1 - Math.Max(b, Math.Max(g, r)));  // K part removed per pixel
+                var replaced = gcr * (1 - Math.Max(r, Math.Max(g, b)));  // K part removed per pixel
                 var scale = 1 - replaced;
                 // Near-total replacement skips the shades to avoid dividing by almost zero; the
                 // pixel still counts toward the average.
                 if (scale > 0.0005)
                 {
-                    sumC += Math.Clamp((1 - b - replaced) / scale, 0, 1);
+                    sumC += Math.Clamp((1 - r - replaced) / scale, 0, 1);
                     sumM += Math.Clamp((1 - g - replaced) / scale, 0, 1);
-                    sumY += Math.Clamp((1 - r - replaced) / scale, 0, 1);
+                    sumY += Math.Clamp((1 - b - replaced) / scale, 0, 1);
                 }
 
                 sumK += replaced;

@@ -583,15 +583,15 @@ public static class DieDrawingImporter
         return s.EndsWith(" Z") ? s[..^2] : s;
     }
 
-    static string ToSvgPath(List<Point> pts, Rect outer, double scale)
+    static string ToSvgPath(List<Point> pts, Rect origin, double scale)
     {
         var sb = new StringBuilder();
         Point? prev = null;
         foreach (var p in pts)
         {
             // Each point is moved relative to origin, scaled, and snapped to 0.05.
-            double x = Math.Round((p.X - outer.X) * scale * 20) / 20;   // #7: 0.05 mm grid
-            double y = Math.Round((p.Y - outer.Y) * scale * 20) / 20;
+            double x = Math.Round((p.X - origin.X) * scale * 20) / 20;   // 0.05 mm grid
+            double y = Math.Round((p.Y - origin.Y) * scale * 20) / 20;
             var q = new Point(x, y);
             // A point within 0.25 of the last written point on both axes is skipped, so dense
             // flattened curves come out shorter. The first point always starts a move.
@@ -696,9 +696,9 @@ public static class DieDrawingImporter
         // On a true arc of radius r, the point nearest the box corner lies r(√2 - 1) from it. A
         // nearest distance of 1.243 therefore suggests r ≈ 3, and the search scans 1.5 either side
         // in steps of 0.01.
-        double rMax = pts.Min(p => Dist(p, new Point(cxr, cyr))) / (Math.Sqrt(2) - 1.0);
+        double rGuess = pts.Min(p => Dist(p, new Point(cxr, cyr))) / (Math.Sqrt(2) - 1.0);
         double bestR = 0, bestRms = double.MaxValue;
-        for (double r = Math.Max(0.2, rMax - 1.5); r <= rMax + 1.5; r += 0.01)
+        for (double r = Math.Max(0.2, rGuess - 1.5); r <= rGuess + 1.5; r += 0.01)
         {
             double cx = left ? cxr + r : cxr - r;
             double cy = top ? cyr + r : cyr - r;

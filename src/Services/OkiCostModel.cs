@@ -160,10 +160,10 @@ public static class OkiCostModel
 
     /// <summary>
     /// Cost per label: labels per metre from label geometry and gaps, divided by the model's page divisor,
-    /// give pages per unit; toner cost scales with coverage × label area over yield × toner-ref area
+    /// give labels per page; toner cost scales with coverage × label area over yield × toner-ref area
     /// (no coverage ⇒ 0); drum/fuser/belt stay page-based; anything else (waste box) is price / yield.
     /// A yield ≤ 0 falls back to the default yield. Returns cost −1 for items with no price (caller shows
-    /// "set price", never $0).
+    /// "No price entered", never $0).
     /// </summary>
     public static List<LineCost> Compute(OkiModelDef model, double labelWMm, double labelHMm,
         IReadOnlyDictionary<string, double> coverage, double gapHMm, double gapVMm,
@@ -181,7 +181,7 @@ public static class OkiCostModel
         var perCol = Math.Max(1, (int)Math.Floor(1000.0 / (Math.Ceiling(labelHMm) + Math.Max(0.0, gapVMm))));
         // The labels-per-metre count is an int product, then divided as a double by the model's
         // divisor. Continuing the example: 6 × 30 = 180, and 180 / 5.0 = 36.
-        var pagesPerUnit = perRow * perCol / model.PageDivisor;
+        var labelsPerPage = perRow * perCol / model.PageDivisor;
         var lines = new List<LineCost>();
         foreach (var item in model.Consumables)
         {
@@ -208,7 +208,7 @@ public static class OkiCostModel
                 "toner" => coverage.TryGetValue(item.Channel, out var cov) && cov > 0
                     ? cov * areaCm2 / (yieldv * model.TonerRefCm2) * price
                     : 0.0,
-                "drum" or "page" => pagesPerUnit > 0 ? price / (yieldv * pagesPerUnit) : 0.0,
+                "drum" or "page" => labelsPerPage > 0 ? price / (yieldv * labelsPerPage) : 0.0,
                 _ => price / yieldv, // waste box: yield is labels/unit
             };
             lines.Add(new LineCost(item, costPerLabel));

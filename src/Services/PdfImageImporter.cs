@@ -191,7 +191,7 @@ public static class PdfImageImporter
                 // The smaller of the two axis ratios decides. A current raster of 1000 × 700
                 // against 1181 × 709 gives min(0.847, 0.987) = 0.847, inside 0.8–3, so it is kept.
                 // Without an effective size, rendering always happens.
-                double ratio = Math.Min((double)current.Item1 / pxW, (double)current.Item2 / pxH);
+                double ratio = Math.Min((double)current.W / pxW, (double)current.H / pxH);
                 if (ratio >= 0.8 && ratio <= 3d)
                 {
                     return false;

@@ -238,11 +238,11 @@ public static class PdfVectorReader
             sp = null;
         }
 
-        var opsDone = 0;
+        var tokenCount = 0;
         foreach (var tk in tokens)
         {
             // Stops after two million tokens, which bounds the work on very large streams.
-            if (++opsDone > 2_000_000) break;
+            if (++tokenCount > 2_000_000) break;
             if (tk.Length == 0) continue;
             if (double.TryParse(tk, NumberStyles.Float, CultureInfo.InvariantCulture, out var v))
             {
