@@ -22,7 +22,7 @@ using BitmapEncoder = Windows.Graphics.Imaging.BitmapEncoder;
 namespace Bratedex.LabelStudio;
 
 /// <summary>
-/// Minimal camera capture UI for the Attachment task: camera dropdown + mirror toggle, a smooth
+/// Minimal camera capture UI: camera dropdown + mirror toggle, a smooth
 /// live preview, and a Capture button. The camera is released when the window closes so
 /// other apps (Teams) can use it. The photo is returned as JPEG bytes and never touches disk.
 /// </summary>
@@ -57,11 +57,11 @@ public partial class CaptureWindow : Window
     /// </summary>
     bool _closing;
 
-    /// <summary>The photo the adjuster chose (set by Capture); it is encoded in memory, so dismissing the window — or the photo failing to upload later — never leaves files behind on the adjuster's PC.</summary>
+    /// <summary>The photo the user chose (set by Capture); it is encoded in memory, so dismissing the window never leaves files behind on the user's PC.</summary>
     public byte[]? Photo { get; private set; }
-    /// <summary>The camera the adjuster settled on, so the caller can remember it for next time.</summary>
+    /// <summary>The camera the user settled on, so the caller can remember it for next time.</summary>
     public string? SelectedCameraId { get; private set; }
-    /// <summary>Whether the adjuster asked to remember the camera choice for next time.</summary>
+    /// <summary>Whether the user asked to remember the camera choice for next time.</summary>
     public bool RememberChoice { get; private set; }
 
     public CaptureWindow(IReadOnlyList<(string Name, string Id)> cameras, string? preferredId)

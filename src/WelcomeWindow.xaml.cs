@@ -49,7 +49,7 @@ public partial class WelcomeWindow : Window
         public string? TemplateFile { get; init; }   // null = open the template chooser
     }
 
-    /// <summary>What the user picked (read once the dialog returns non-null).</summary>
+    /// <summary>What the user picked (read once the dialog returns true).</summary>
     public ActionKind Action { get; private set; }
     /// <summary>File path for the actions that need one (OpenRecent, TemplateCopy).</summary>
     public string? ChosenPath { get; private set; }

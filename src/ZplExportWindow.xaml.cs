@@ -104,7 +104,7 @@ public partial class ZplExportWindow : Window
 
         _result = ZplExporter.Export(_template, _data, first, last, copies, dpi);
 
-        // The job settings block is a ColorWorks-firmware mechanism (^JST/^JSQ/^JSN), only meaningful
+        // The job settings block is a ColorWorks-firmware mechanism (its ^S( settings), only meaningful
         // at 200 dpi where width/length pins that stock to this template's exact dimensions. At 300/600
         // it would be stock-blind — there is no reliable way to pin the same physical droplets to a
         // higher grid from ZPL alone — so it's offered only where it's valid rather than letting a

@@ -327,7 +327,7 @@ public static class CliRunner
         return named ?? (images.Count == 1 ? images[0] : null);
     }
 
-    /// <summary>Persists a consumed non-zero <c>Counter</c> base back to the template file — printed
+    /// <summary>Persists a consumed <c>Counter</c> base back to the template file — left
     /// unchanged when not using the counter (or the value didn't move), so the file isn't rewritten needlessly.</summary>
     private static void SaveCounter(LabelTemplate template, string templatePath, long nextCounter)
     {

@@ -60,7 +60,7 @@ public static class DieDrawingImporter
         public double? FoldYMm;
         public bool OuterIsOpen;          // label has open ends at top + bottom
         public bool FoldOnCentre;
-        public List<double> FoldSpans = new(); // [x0,x1,x2,x3,...] each pair = one visible span on the page in points
+        public List<double> FoldSpans = new(); // [x0,x1,x2,x3,...] each pair = one visible span on the page in page units
         public List<Loop> MultiCuts = new();
         public int MultiCutsAcross = 1, MultiCutsDown = 1;
         public double OuterRadiusMm, InnerRadiusMm;

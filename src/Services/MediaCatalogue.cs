@@ -96,7 +96,7 @@ public static class MediaCatalogue
     }
 
     /// <summary>
-    /// Returns only the user-saved entries, unfiltered, so that Append writes back the local list
+    /// Returns only the user-saved entries, unfiltered, so that SaveLocal writes back the local list
     /// and never copies shipped entries into the local file.
     /// </summary>
     public static List<MediaDefinition> LoadLocal()

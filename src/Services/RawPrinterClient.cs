@@ -1,6 +1,6 @@
 /*
- * Opens a TCP connection to a printer and writes a command string to it as UTF-8 bytes, on port
- * 9100 unless told otherwise.
+ * Opens a TCP connection to a printer and writes a command string to it as UTF-8 bytes, on the
+ * port the caller passes (DefaultPort, 9100, is the usual one).
  */
 using System.Net.Sockets;
 using System.Text;

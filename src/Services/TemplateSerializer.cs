@@ -33,7 +33,7 @@ public static class TemplateSerializer
         File.WriteAllText(path, ToJson(template));
     }
 
-    /// <summary>Loads a template. Throws <see cref="InvalidDataException"/> for empty files and
+    /// <summary>Loads a template. Throws <see cref="InvalidDataException"/> for a file holding only JSON null and
     /// for files whose schema version is newer than this build supports.</summary>
     public static LabelTemplate Load(string path)
     {

@@ -217,7 +217,7 @@ public static class ZplExporter
     /// </summary>
     static void AppendBarcode(StringBuilder sb, BarcodeElement b, string value, int x, int y, char rot, int boxW, int boxH, Func<double, int> D)
     {
-        // detailed: human-readable below the bars for linear symbologies; hidden otherwise
+        // human-readable below the bars for linear symbologies; hidden otherwise
         char hr = b.ShowHumanReadable ? 'Y' : 'N';
         // For linear codes with text shown, 3.5 mm (28 dots at 203 dpi) is reserved under the
         // bars; the bar height never drops below 8 dots.

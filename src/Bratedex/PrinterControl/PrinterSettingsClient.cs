@@ -51,7 +51,7 @@ public class PrinterSettingsClient(string host, int port = 9100, int timeoutMs =
 
     /// <summary>
     /// Runs queries over one connection (defaults to the standard settings set) and
-    /// returns last-wins responses keyed by command, e.g. <c>"VMMH"</c>, <c>"IU01"</c>.
+    /// returns last-wins responses keyed by command, e.g. <c>"CLM,F"</c>, <c>"CPC,Q"</c>.
     /// </summary>
     public Dictionary<string, string> QuerySettings(params string[] queries)
     {
